@@ -1,5 +1,7 @@
+#if WINDOWS
 using Mivatix.DESC.Client.Platforms.Windows;
-using Mivatix.DESC.Client.Proxies.Uploader.Api;
+#endif
+using Mivatix.DESC.Client.Proxies.Upload;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;
@@ -52,7 +54,9 @@ public partial class App : Application
         // and before any handler or event hook is registered.
         if (!createdNew)
         {
+#if WINDOWS
             Mivatix.DESC.Client.Platforms.Windows.NativeMethods.BringExistingInstanceToFront();
+#endif
             Environment.Exit(0);
         }
         
@@ -67,6 +71,7 @@ public partial class App : Application
         _logger = loggerFactory?.CreateLogger(GetType()) ??
                   throw new ArgumentNullException(nameof(loggerFactory));
 
+#if WINDOWS
         // Dim the title bar while the diagnostics panel is open; restore it once the
         // panel has closed (after the fade-out transition).
         diagnosticsVm.PropertyChanged += async (_, e) =>
@@ -100,6 +105,7 @@ public partial class App : Application
                 if (nativeWindow is not null)
                     WindowStyleHelper.InjectBadgeOverlay(nativeWindow);
             });
+#endif
 
         HookUnhandledExceptions();
     }
@@ -167,7 +173,9 @@ public partial class App : Application
                 await MainThread.InvokeOnMainThreadAsync(() =>
                 {
                     _updateBanner.Show(info);
+#if WINDOWS
                     WindowStyleHelper.SetUpdateAvailable();
+#endif
                 });
             }
             return info;
@@ -232,6 +240,18 @@ public partial class App : Application
     /// Always targets the first window. CreateWindow builds only one, and the mutex keeps this to
     /// one process.
     /// </summary>
+    /// <summary>
+    /// The first page: Setup until the connection is configured, then Login.
+    /// </summary>
+    private Task<Page> DetermineNextPageAsync()
+    {
+        var services = Handler.MauiContext.Services;
+
+        return MainThread.InvokeOnMainThreadAsync<Page>(() => _settings.IsConfigured
+            ? services.GetRequiredService<LoginPage>()
+            : services.GetRequiredService<SetupPage>());
+    }
+
     private static Task SetPageOnMainThreadAsync(Page nextPage)
         => MainThread.InvokeOnMainThreadAsync(() =>
             Current!.Windows[0].Page = nextPage);

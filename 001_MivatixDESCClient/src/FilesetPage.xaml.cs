@@ -18,6 +18,7 @@ public partial class FilesetPage : ContentPage
         UploadActivity activity)
     {
         InitializeComponent();
+        EntryList.ItemTemplate = CreateEntryTemplate();
         BindingContext = vm;
         _vm = vm;
         _maintenanceVm = maintenanceVm;

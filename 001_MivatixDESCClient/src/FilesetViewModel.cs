@@ -863,7 +863,7 @@ public partial class FilesetViewModel : ObservableObject
         int completed = _transferItems.Count(i => i.IsFinished);
         long totalBytes = _transferItems.Sum(i => i.Size);
         TransferItem? current = _transferItems.FirstOrDefault(
-            i => !i.IsFinished && i.State != TransferItemState.Pending);
+            i => !i.IsFinished && i.State != TransferItemState.Queued);
 
         // The byte share is used when any item has bytes. For example, items of 300 and 700 bytes
         // with 400 sent give 0.4. When every item is empty, the finished count is used instead, so

@@ -5,12 +5,16 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
+#if WINDOWS
 using Microsoft.UI.Windowing;
+#endif
 using System;
 using System.ComponentModel;
 using System.Linq;
+#if WINDOWS
 using Windows.System;
 using WinRT.Interop;
+#endif
 
 namespace Mivatix.DESC.Client;
 
@@ -19,17 +23,21 @@ namespace Mivatix.DESC.Client;
 // native search box and result list, and keeps the window from closing while an upload runs.
 public partial class MainPage : ContentPage
 {
+#if WINDOWS
     // Native controls behind the search entry and the result list, hooked for keyboard navigation.
     private Microsoft.UI.Xaml.Controls.TextBox? _platformSearchEntry;
     private Microsoft.UI.Xaml.FrameworkElement? _platformResults;
     private bool _searchKeyboardHooked;
     private EventHandler<object>? _stickyHeadersHandler;
+#endif
 
     // Set once the Closing hook is registered on the native window so it's never double-attached.
     private bool _closeHookRegistered;
 
+#if WINDOWS
     // Clears the close-blocked message again after a few seconds.
     private IDispatcherTimer? _closeBlockedTimer;
+#endif
 
     private readonly MainViewModel _vm;
     private readonly MaintenanceIndicatorViewModel _maintenanceVm;
@@ -41,6 +49,7 @@ public partial class MainPage : ContentPage
     // Blocks the app window from closing while an upload is preparing or active.
     private readonly UploadActivity _activity;
 
+#if WINDOWS
     private void OnSearchEntryGotFocus(object? sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
         // With a committed pick in the box, select it all so typing starts a fresh search.
@@ -112,6 +121,7 @@ public partial class MainPage : ContentPage
         // With this false, LostFocus leaves the clicked selection alone.
         _vm.IsKeyboardNavigating = false;
     }
+#endif
 
     public MainPage(MainViewModel vm, DiagnosticsPanelViewModel panelVm, UpdateBannerViewModel updateVm, MaintenanceIndicatorViewModel maintenanceVm, ILoggerFactory loggerFactory, System.IServiceProvider services, UploadActivity activity)
     {
@@ -235,6 +245,7 @@ public partial class MainPage : ContentPage
     {
         if (_closeHookRegistered) return;
         _closeHookRegistered = true;
+#if WINDOWS
         // The flag is set before the native window lookup, so this hook is attempted once per page
         // instance, not once per appearance.
         if (Window?.Handler?.PlatformView is not Microsoft.UI.Xaml.Window nativeWindow) return;
@@ -264,6 +275,7 @@ public partial class MainPage : ContentPage
             _closeBlockedTimer.Tick += (_, _) => { _vm.CloseBlockedMessage = null; _closeBlockedTimer = null; };
             _closeBlockedTimer.Start();
         };
+#endif
     }
 
     // Keyboard navigation wiring for the search: MAUI doesn't surface the WinUI key events, so this
@@ -272,6 +284,7 @@ public partial class MainPage : ContentPage
     {
         // The flag is only set once a platform view has been found, so a later appearance tries
         // again if the handlers weren't ready.
+#if WINDOWS
         if (_searchKeyboardHooked) return;
 
         if (SearchEntry.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBox searchEntryPlatform)
@@ -322,10 +335,12 @@ public partial class MainPage : ContentPage
                     listView.LayoutUpdated += _stickyHeadersHandler;
             }
         }
+#endif
     }
 
     private void UnregisterSearchKeyboardHandlers()
     {
+#if WINDOWS
         if (_platformSearchEntry != null)
         {
             _platformSearchEntry.KeyDown -= OnSearchEntryPlatformKeyDown;
@@ -345,5 +360,6 @@ public partial class MainPage : ContentPage
         }
         // Reset so the next OnAppearing hooks the platform views again.
         _searchKeyboardHooked = false;
+#endif
     }
 }

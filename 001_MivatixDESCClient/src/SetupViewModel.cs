@@ -20,31 +20,25 @@ public partial class SetupViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
-    [ExcludeFromCodeCoverage]
     public partial string? ClientId { get; set; } = string.Empty;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
-    [ExcludeFromCodeCoverage]
     public partial string? EndpointAddress { get; set; } = string.Empty;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasValidationError))]
-    [ExcludeFromCodeCoverage]
     public partial string? ValidationError { get; set; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasConnectivityStatus))]
-    [ExcludeFromCodeCoverage]
     public partial string? ConnectivityStatus { get; set; }
 
     [ObservableProperty]
-    [ExcludeFromCodeCoverage]
     public partial Color? ConnectivityStatusColor { get; set; } = Colors.Gray;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
-    [ExcludeFromCodeCoverage]
     public partial bool IsBusy { get; set; }
 
     public bool HasValidationError => !string.IsNullOrEmpty(ValidationError);

@@ -29,31 +29,26 @@ public partial class UpdateBannerViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    [ExcludeFromCodeCoverage]
     public partial bool IsVisible { get; set; }
 
     /// <summary>The update message shown ("Version 2.0.0 is available — you have 1.0.0").</summary>
     [ObservableProperty]
-    [ExcludeFromCodeCoverage]
     public partial string? Message { get; set; }
 
     /// <summary>The release's "what's new" notes.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasNotes))]
-    [ExcludeFromCodeCoverage]
     public partial string? Notes { get; set; }
 
     /// <summary>When true the update is marked mandatory and the banner can't be dismissed.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanDismiss))]
-    [ExcludeFromCodeCoverage]
     public partial bool IsMandatory { get; set; }
 
     /// <summary>Shown when the device's .NET runtime is too old for this release (the user has to
     /// install the runtime first). Null when .NET is fine.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasDotNetWarning))]
-    [ExcludeFromCodeCoverage]
     public partial string? DotNetWarning { get; set; }
 
     /// <summary>True when there are release notes to show.</summary>

@@ -115,7 +115,7 @@ namespace Mivatix
         /// <summary>
         /// http://stackoverflow.com/a/8165380
         /// </summary>
-        public static String MD5Checksum(String filePath)
+        public static String MD5Checksum(this String filePath)
         {
             // 16777216 is a 16 × 1024 × 1024 byte buffer. FileShare.Read lets others read the file
             // at the same time, but not write to it.

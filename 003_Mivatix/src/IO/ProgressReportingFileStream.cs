@@ -266,7 +266,7 @@ public sealed class ProgressReportingFileStream : FileStream
 	{
 		EnsureTimerStarted();
 		int bytes = base.Read(buffer);
-		OnBytesRead(bytes);
+		// Not counted here: base.Read(Span) calls back into Read(byte[]), which counts.
 		return bytes;
 	}
 
@@ -301,7 +301,7 @@ public sealed class ProgressReportingFileStream : FileStream
 	{
 		EnsureTimerStarted();
 		int bytes = await base.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
-		OnBytesRead(bytes);
+		// Not counted here: base.ReadAsync(Memory) calls back into ReadAsync(byte[]), which counts.
 		return bytes;
 	}
 

@@ -102,7 +102,7 @@ public sealed class Cryptography : IDisposable
         try
         {
             // Hash the plain text
-            var hashBytes = Hash(plainText);
+            var hashBytes = _Encoding.GetBytes(CreateHash(plainText));
             var hashedTextBytes = _Encoding.GetBytes(hashedText);
 
             // Compare the hashes in time independent of where they differ

@@ -83,7 +83,7 @@ public abstract class FileExport : ExportBase
                 // A clashing entry name gets " (random name)" before its extension. The random
                 // part contains a dot of its own.
                 if (zip.GetEntry(entryName) != null) { entryName = String.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(entryName), Path.GetRandomFileName(), Path.GetExtension(entryName)); }
-                zip.CreateEntryFromFile(file.FullName, entryName, CompressionLevel.Fastest);
+                zip.CreateEntryFromFile(file.FullName, entryName, level);
             }
         }
         

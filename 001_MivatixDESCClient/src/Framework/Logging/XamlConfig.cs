@@ -1,0 +1,37 @@
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+
+namespace Mivatix.DESC.Client.Framework.Logging;
+
+/// <summary>
+/// The app's NLog configuration: a log file named after the app in the given folder, and the given
+/// target beside it.
+/// </summary>
+public sealed class XamlConfig : LoggingConfiguration
+{
+   public XamlConfig(string logDirectory, string fileName, Target target)
+   {
+      ArgumentException.ThrowIfNullOrWhiteSpace(logDirectory);
+      ArgumentException.ThrowIfNullOrWhiteSpace(fileName);
+      ArgumentNullException.ThrowIfNull(target);
+
+      LogServiceHelper.LogFilePath = Path.Combine(logDirectory, fileName + ".log");
+
+      var file = new FileTarget("logfile")
+      {
+         FileName = LogServiceHelper.LogFilePath,
+         Layout   = "${longdate} ${level:uppercase=true} ${logger:shortName=true}: ${message}${onexception:${newline}${exception:format=tostring}}",
+      };
+
+      AddRule(LogLevel.Debug, LogLevel.Fatal, file);
+      AddRule(LogLevel.Info, LogLevel.Fatal, target);
+   }
+}
+
+/// <summary>Where the app's log is written.</summary>
+public static class LogServiceHelper
+{
+   /// <summary>The log file of the configuration in use; set when <see cref="XamlConfig"/> is made.</summary>
+   public static string LogFilePath { get; internal set; } = string.Empty;
+}
