@@ -37,7 +37,7 @@ namespace Mivatix.DESC.Client
             // delegate that takes a token. The token handed to call is the one
             // ApiResult.InvokeAsync passes into the lambda, not cancellationToken itself. The task
             // is returned without awaiting, so this method adds no async state machine of its own.
-            return ApiResult.InvokeAsync<T, Proxies.Upload.ProblemDetails>(ct => call(client, ct), logger, cancellationToken);
+            return ApiResult.InvokeAsync<T, Proxies.Upload.ProblemDetails>(ct => call(client, ct), logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, cancellationToken);
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace Mivatix.DESC.Client
             // Same binding as the generic overload, but for operations with no success value. The
             // problem type is fixed to the Upload proxy's ProblemDetails, so callers never have to
             // name it.
-            return ApiResult.InvokeAsync<Proxies.Upload.ProblemDetails>(ct => call(client, ct), logger, cancellationToken);
+            return ApiResult.InvokeAsync<Proxies.Upload.ProblemDetails>(ct => call(client, ct), logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, cancellationToken);
         }
     }
 }

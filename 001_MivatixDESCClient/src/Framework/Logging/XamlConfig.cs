@@ -25,7 +25,9 @@ public sealed class XamlConfig : LoggingConfiguration
       };
 
       AddRule(LogLevel.Debug, LogLevel.Fatal, file);
-      AddRule(LogLevel.Info, LogLevel.Fatal, target);
+      // The given target hears the app's own information, and only warnings from the frameworks.
+      LoggingRules.Add(new LoggingRule("Mivatix.*", LogLevel.Info, LogLevel.Fatal, target) { Final = true });
+      AddRule(LogLevel.Warn, LogLevel.Fatal, target);
    }
 }
 
