@@ -236,6 +236,9 @@ internal sealed class HostConsole(UiLoop loop)
                         .ToList();
         if (taps.Count > 0)
         {
+            // An icon font's glyph means nothing on the console.
+            if (text.All(c => char.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.PrivateUse))
+                text = "(icon)";
             targets.Add(("press", text, _ => taps.ForEach(tap => Tap(tap, label))));
             sb.AppendLine($"{indent}[{targets.Count}] «{text}»");
         }
