@@ -875,8 +875,8 @@ public partial class MainViewModel : ObservableObject
             }, ct);
 
             // The token given to Task.Run only stops the work from starting. zip.Save does not
-            // observe it, so a cancel requested during packaging is seen here.
-            ct.ThrowIfCancellationRequested();
+            // observe it, so a cancel requested during packaging is seen in the try below, whose
+            // finally removes the package.
             zipFile.Refresh();
             tempCreated = true;
         }
@@ -887,6 +887,7 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
+            ct.ThrowIfCancellationRequested();
             State = UploadState.Uploading;
             await StreamZipToApiAsync(zipFile, ct);
 

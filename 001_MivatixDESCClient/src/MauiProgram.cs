@@ -42,9 +42,9 @@ public static class MauiProgram {
       // API Client
       services.AddSingleton<IClient>(sp =>
                                      {
-                                        // This named client gets the 10 s timeout from
-                                        // AddHttpClient below. The factory runs at resolution,
-                                        // after all registrations.
+                                        // This named client gets the 10 s attempt timeout from
+                                        // its resilience handler below. The factory runs at
+                                        // resolution, after all registrations.
                                         System.Net.Http.HttpClient  httpClient = sp.GetRequiredService<IHttpClientFactory>().CreateClient(Constants.ApiClientKey);
                                         ISettingsService            settings   = sp.GetRequiredService<ISettingsService>();
 
@@ -61,10 +61,12 @@ public static class MauiProgram {
       services.AddHttpClient(Constants.ApiClientKey)
               .ConfigureHttpClient(client =>
                                    {
-                                      // A request on this client that takes longer than 10 s
-                                      // throws TaskCanceledException.
-                                      client.Timeout = TimeSpan.FromSeconds(10);
+                                      // The resilience handler cuts each attempt at 10 s; a
+                                      // RequestTimeoutScope gives the requests made inside it
+                                      // longer, so the client itself sets no limit.
+                                      client.Timeout = Timeout.InfiniteTimeSpan;
                                    })
+              .AddInteractiveApiResilience(TimeSpan.FromSeconds(10))
               .AddHttpMessageHandler<AccessTokenHandler>();
 
 

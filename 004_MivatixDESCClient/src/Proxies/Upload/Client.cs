@@ -93,6 +93,14 @@ internal static class ProxyTransport
     {
         using var request_ = new HttpRequestMessage(method, BuildUrl(baseUrl, path)) { Content = content };
         request_.Headers.Accept.Add(MediaTypeWithQualityHeaderValue.Parse("application/json"));
+        // A RequestTimeoutScope around the call hands its timeouts and retry rule to the request,
+        // where the interactive resilience handler reads them.
+        if (RequestTimeoutScope.Current is { } scope_)
+        {
+            request_.Options.Set(ResilienceKeys.AttemptTimeout, scope_.AttemptTimeout);
+            request_.Options.Set(ResilienceKeys.TotalTimeout, scope_.TotalRequestTimeout);
+            request_.Options.Set(ResilienceKeys.DisableRetry, scope_.DisableRetry);
+        }
         using var response_ = await client.SendAsync(request_, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
         var status_ = (int)response_.StatusCode;
         var text_ = response_.Content == null ? string.Empty : await response_.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
