@@ -47,6 +47,17 @@ public sealed class AppHost : IAsyncDisposable
         return Start(data, serverUrl);
     }
 
+    /// <summary>Starts configured, with <paramref name="user"/> remembered as signed in, so silent sign-in opens the Main page.</summary>
+    public static AppHost StartSignedIn(string serverUrl, string user = "alice")
+    {
+        string data = Directory.CreateTempSubdirectory("desc-app-").FullName;
+        File.WriteAllText(Path.Combine(data, "preferences.json"),
+            $$"""{"ClientId":"11111111-2222-3333-4444-555555555555","EndpointAddress":"{{serverUrl}}"}""");
+        Directory.CreateDirectory(Path.Combine(data, "AppData"));
+        File.WriteAllText(Path.Combine(data, "AppData", "signed-in-account.json"), $"\"{user}\"");
+        return Start(data, serverUrl);
+    }
+
     /// <summary>Forgets what was printed so far; waits look only at what comes after.</summary>
     public void Mark()
     {
