@@ -169,7 +169,19 @@ public sealed class MainRulesTests : IDisposable
 
     private sealed class InlineContext : SynchronizationContext
     {
-        public override void Post(SendOrPostCallback d, object? state) => d(state);
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            SynchronizationContext? outer = Current;
+            SetSynchronizationContext(this);
+            try
+            {
+                d(state);
+            }
+            finally
+            {
+                SetSynchronizationContext(outer);
+            }
+        }
     }
 
     private sealed class NoAuth : IAuthService

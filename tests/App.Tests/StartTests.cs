@@ -76,8 +76,7 @@ public sealed class StartTests(DescServerFixture server) : IDisposable
         await using var app = AppHost.Start(Directory.CreateTempSubdirectory("desc-app-").FullName, server.BaseUrl);
         await app.WaitForAsync(@"Version 2\.0\.0 is available — you have 1\.0\.0\.\n\s+Faster uploads\.\n\s+⚠ Needs \.NET 99\.0 or later.*\(✕\)");
         await app.SendAndWaitAsync("press Download", @"\[browser\] opens https://updates\.example/desc/DESC\.Uploader\.zip");
-        await app.SendAndWaitAsync("press ✕", "=== SetupPage ===");
-        Assert.DoesNotContain("Version 2.0.0", app.Recent);
+        await app.SendAndWaitAsync("press ✕", @"=== SetupPage ===\n(?![^=]*Version 2\.0\.0)[^=]*\n===");
     }
 
     [Fact]
