@@ -74,6 +74,7 @@ public sealed class TransferQueue
         await Parallel.ForEachAsync(items, parallelOptions, async (item, itemCt) =>
         {
             await SendAsync(filesetId, item, batch, resolveConflict, reportProgress, itemCt);
+            reportProgress();
         });
     }
 
@@ -136,6 +137,7 @@ public sealed class TransferQueue
                 case not FilesetOperationStatus.Accepted:
                     item.State = TransferItemState.Failed;
                     item.Message = started.Message ?? started.Status.ToString();
+                    batch.RecordFailure();
                     return;
             }
 
@@ -158,6 +160,7 @@ public sealed class TransferQueue
                     case FilesetOperationStatus.Accepted:
                         item.State = TransferItemState.Done;
                         item.BytesSent = item.Size;
+                        if (item.ExpectedModifiedUtc is null) batch.RecordFileAdded(); else batch.RecordFileReplaced();
                         return;
                     case FilesetOperationStatus.AcknowledgementRequired:
                         // The unfinished transfer is dropped before a new one is started with the
@@ -170,6 +173,7 @@ public sealed class TransferQueue
                     default:
                         item.State = TransferItemState.Failed;
                         item.Message = completed.Message ?? completed.Status.ToString();
+                        batch.RecordFailure();
                         return;
                 }
             }
