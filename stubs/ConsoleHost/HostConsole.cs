@@ -230,7 +230,7 @@ internal sealed class HostConsole(UiLoop loop)
 
     private static void RenderLabel(Label label, StringBuilder sb, List<(string Kind, string Text, Action<string> Act)> targets, string indent)
     {
-        string text = label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? string.Empty;
+        string text = TextOf(label);
         var taps = label.GestureRecognizers.OfType<TapGestureRecognizer>()
                         .Concat(label.FormattedText?.Spans.SelectMany(s => s.GestureRecognizers.OfType<TapGestureRecognizer>()) ?? [])
                         .ToList();
@@ -258,7 +258,7 @@ internal sealed class HostConsole(UiLoop loop)
             if (list.IsGrouped)
             {
                 if (list.GroupHeaderTemplate is not null)
-                    sb.AppendLine($"{indent}-- {Describe(list, list.GroupHeaderTemplate, entry, sb, targets, indent)} --");
+                    sb.AppendLine($"{indent}-- {Describe(list, list.GroupHeaderTemplate, entry, sb, targets)} --");
                 if (entry is IEnumerable group)
                 {
                     foreach (object? item in group)
@@ -275,14 +275,14 @@ internal sealed class HostConsole(UiLoop loop)
     private static void RenderItem(CollectionView list, object? item, StringBuilder sb, List<(string Kind, string Text, Action<string> Act)> targets, string indent)
     {
         var nested = new StringBuilder();
-        string text = list.ItemTemplate is null ? item?.ToString() ?? string.Empty : Describe(list, list.ItemTemplate, item, nested, targets, indent);
+        string text = list.ItemTemplate is null ? item?.ToString() ?? string.Empty : Describe(list, list.ItemTemplate, item, nested, targets);
         targets.Add(("item", text, _ => list.SelectedItem = item));
         int number = targets.Count;
         sb.AppendLine($"{indent}[{number}] {text}{(Equals(list.SelectedItem, item) ? " (selected)" : string.Empty)}{nested.ToString().TrimEnd()}");
     }
 
     /// <summary>The visible texts of an item's template, on one line; its buttons are numbered after it.</summary>
-    private static string Describe(CollectionView list, DataTemplate template, object? item, StringBuilder nested, List<(string Kind, string Text, Action<string> Act)> targets, string indent)
+    private static string Describe(CollectionView list, DataTemplate template, object? item, StringBuilder nested, List<(string Kind, string Text, Action<string> Act)> targets)
     {
         if (template is DataTemplateSelector selector)
             template = selector.SelectTemplate(item, list);
@@ -302,7 +302,7 @@ internal sealed class HostConsole(UiLoop loop)
         switch (element)
         {
             case Label label:
-                string text = label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? string.Empty;
+                string text = TextOf(label);
                 if (!string.IsNullOrWhiteSpace(text))
                     texts.Add(text.Trim());
                 return;
@@ -315,6 +315,9 @@ internal sealed class HostConsole(UiLoop loop)
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
             Collect(child, texts, nested, targets);
     }
+
+    private static string TextOf(Label label) =>
+        label.FormattedText is { } formatted ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? string.Empty;
 
     private static void Press(Button button)
     {
