@@ -39,23 +39,24 @@ public sealed class AppHost : IAsyncDisposable
     }
 
     /// <summary>Starts with a fresh data folder that already holds the connection settings for <paramref name="serverUrl"/>.</summary>
-    public static AppHost StartConfigured(string serverUrl)
-    {
-        string data = Directory.CreateTempSubdirectory("desc-app-").FullName;
-        File.WriteAllText(Path.Combine(data, "preferences.json"),
-            $$"""{"ClientId":"11111111-2222-3333-4444-555555555555","EndpointAddress":"{{serverUrl}}"}""");
-        return Start(data, serverUrl);
-    }
+    public static AppHost StartConfigured(string serverUrl) => Start(ConfiguredDataDir(serverUrl), serverUrl);
 
     /// <summary>Starts configured, with <paramref name="user"/> remembered as signed in, so silent sign-in opens the Main page.</summary>
     public static AppHost StartSignedIn(string serverUrl, string user = "alice")
     {
-        string data = Directory.CreateTempSubdirectory("desc-app-").FullName;
-        File.WriteAllText(Path.Combine(data, "preferences.json"),
-            $$"""{"ClientId":"11111111-2222-3333-4444-555555555555","EndpointAddress":"{{serverUrl}}"}""");
+        string data = ConfiguredDataDir(serverUrl);
         Directory.CreateDirectory(Path.Combine(data, "AppData"));
         File.WriteAllText(Path.Combine(data, "AppData", "signed-in-account.json"), $"\"{user}\"");
         return Start(data, serverUrl);
+    }
+
+    /// <summary>A fresh data folder whose preferences hold the connection settings for <paramref name="serverUrl"/>.</summary>
+    private static string ConfiguredDataDir(string serverUrl)
+    {
+        string data = Directory.CreateTempSubdirectory("desc-app-").FullName;
+        File.WriteAllText(Path.Combine(data, "preferences.json"),
+            $$"""{"ClientId":"11111111-2222-3333-4444-555555555555","EndpointAddress":"{{serverUrl}}"}""");
+        return data;
     }
 
     /// <summary>Forgets what was printed so far; waits look only at what comes after.</summary>
