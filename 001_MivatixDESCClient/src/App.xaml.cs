@@ -237,10 +237,6 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Always targets the first window. CreateWindow builds only one, and the mutex keeps this to
-    /// one process.
-    /// </summary>
-    /// <summary>
     /// The first page: Setup until the connection is configured, then Login.
     /// </summary>
     private Task<Page> DetermineNextPageAsync()
@@ -252,6 +248,10 @@ public partial class App : Application
             : services.GetRequiredService<SetupPage>());
     }
 
+    /// <summary>
+    /// Always targets the first window. CreateWindow builds only one, and the mutex keeps this to
+    /// one process.
+    /// </summary>
     private static Task SetPageOnMainThreadAsync(Page nextPage)
         => MainThread.InvokeOnMainThreadAsync(() =>
             Current!.Windows[0].Page = nextPage);

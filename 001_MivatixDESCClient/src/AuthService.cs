@@ -17,7 +17,6 @@ public sealed class AuthService : IAuthService
    private readonly SemaphoreSlim    _gate = new(1, 1);
 
    private IPublicClientApplication? _client;
-   private string?                   _clientId;
 
    public AuthService(ISettingsService settings, ILoggerFactory loggerFactory)
    {
@@ -72,13 +71,13 @@ public sealed class AuthService : IAuthService
       return await client.AcquireTokenSilent(Scopes, account).ExecuteAsync(ct);
    }
 
-   /// <summary>The public client for the Client ID saved now; made again when the setting changes.</summary>
+   /// <summary>The public client for the saved Client ID, made at first use; Setup saves it before any sign-in.</summary>
    private async Task<IPublicClientApplication> GetClientAsync()
    {
       await _gate.WaitAsync();
       try
       {
-         if (_client is not null && _clientId == _settings.ClientId)
+         if (_client is not null)
             return _client;
 
          IPublicClientApplication client = PublicClientApplicationBuilder.Create(_settings.ClientId)
@@ -90,7 +89,6 @@ public sealed class AuthService : IAuthService
          MsalCacheHelper cacheHelper = await MsalCacheHelper.CreateAsync(storage);
          cacheHelper.RegisterCache(client.UserTokenCache);
 
-         _clientId = _settings.ClientId;
          return _client = client;
       }
       finally

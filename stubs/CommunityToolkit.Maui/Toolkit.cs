@@ -2,7 +2,6 @@
 // the DESC Uploader calls: UseMauiCommunityToolkit, the folder picker (its picking is done by the
 // hosting platform, which hands in its own IFolderPicker) and InvertedBoolConverter.
 using System.Globalization;
-using CommunityToolkit.Maui.Storage;
 
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Converters")]
 
@@ -10,12 +9,8 @@ namespace CommunityToolkit.Maui
 {
     public static class AppBuilderExtensions
     {
-        /// <summary>Registers the toolkit's services: the folder picker in use.</summary>
-        public static MauiAppBuilder UseMauiCommunityToolkit(this MauiAppBuilder builder)
-        {
-            builder.Services.AddSingleton(_ => FolderPicker.Default);
-            return builder;
-        }
+        /// <summary>The app calls FolderPicker.Default and the converter directly, so there is nothing to register.</summary>
+        public static MauiAppBuilder UseMauiCommunityToolkit(this MauiAppBuilder builder) => builder;
     }
 }
 
@@ -41,7 +36,7 @@ namespace CommunityToolkit.Maui.Converters
 namespace CommunityToolkit.Maui.Storage
 {
     /// <summary>A folder the person picked.</summary>
-    public sealed record Folder(string Path, string Name);
+    public sealed record Folder(string Path);
 
     /// <summary>The outcome of a pick: the folder, or why there is none.</summary>
     public sealed record FolderPickerResult(Folder? Folder, Exception? Exception)

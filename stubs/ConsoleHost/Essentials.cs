@@ -122,7 +122,7 @@ internal static class Essentials
             if (string.IsNullOrWhiteSpace(path))
                 return new FolderPickerResult(null, new OperationCanceledException("No folder was selected."));
             string full = Path.GetFullPath(path.Trim());
-            return new FolderPickerResult(new Folder(full, Path.GetFileName(full)), null);
+            return new FolderPickerResult(new Folder(full), null);
         }
     }
 }

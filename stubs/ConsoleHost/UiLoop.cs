@@ -11,15 +11,9 @@ internal sealed class UiLoop : SynchronizationContext, IDispatcher, IDispatcherP
     private readonly BlockingCollection<Action> _queue = new();
     private Thread? _thread;
 
-    /// <summary>The number of callbacks posted and not yet finished.</summary>
-    private int _pending;
-
-    /// <summary>True while nothing is queued or running on the UI thread.</summary>
-    public bool IsIdle => Volatile.Read(ref _pending) == 0;
-
     public bool IsDispatchRequired => Thread.CurrentThread != _thread;
 
-    /// <summary>Runs the loop on the calling thread until <see cref="Stop"/>; starts with <paramref name="first"/>.</summary>
+    /// <summary>Runs the loop on the calling thread; starts with <paramref name="first"/>.</summary>
     public void Run(Action first)
     {
         _thread = Thread.CurrentThread;
@@ -35,20 +29,12 @@ internal sealed class UiLoop : SynchronizationContext, IDispatcher, IDispatcherP
             {
                 Console.Error.WriteLine($"[host] UI thread: {ex}");
             }
-            finally
-            {
-                Interlocked.Decrement(ref _pending);
-            }
         }
     }
 
-    public void Stop() => _queue.CompleteAdding();
-
     public override void Post(SendOrPostCallback d, object? state)
     {
-        Interlocked.Increment(ref _pending);
-        if (!_queue.TryAdd(() => d(state)))
-            Interlocked.Decrement(ref _pending);
+        _queue.Add(() => d(state));
     }
 
     public override void Send(SendOrPostCallback d, object? state)

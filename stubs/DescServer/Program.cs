@@ -44,9 +44,9 @@ app.MapPost("/signin", (SignIn body) =>
         return Results.Problem(statusCode: 404, detail: $"There is no user called '{body.Name}'.");
     var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     var expiresOn = DateTimeOffset.UtcNow.AddHours(12);
-    store.AddToken(token, new TokenRecord(user.Name, expiresOn));
+    store.Tokens[token] = new TokenRecord(user.Name, expiresOn);
     store.Log($"{user.Name} signed in");
-    return Results.Json(new { accessToken = token, uniqueId = user.UniqueId, name = user.Name, displayName = user.DisplayName, expiresOn });
+    return Results.Json(new { accessToken = token, uniqueId = user.UniqueId, expiresOn });
 });
 
 app.MapGet("/desc/DESC.Uploader.version.json", () =>

@@ -49,9 +49,6 @@ public sealed class Store
             if (!File.Exists(target))
                 File.Copy(seed, target);
         }
-        var tokens = Path.Combine(Root, "tokens.json");
-        if (File.Exists(tokens))
-            Tokens = new(JsonSerializer.Deserialize<Dictionary<string, TokenRecord>>(File.ReadAllText(tokens), Json)!);
         foreach (var fileset in Filesets)
             FolderOf(fileset);
     }
@@ -68,13 +65,6 @@ public sealed class Store
 
     /// <summary>The folder that holds the fileset's contents, created when missing.</summary>
     public string FolderOf(FilesetRecord fileset) => Directory.CreateDirectory(Path.Combine(Root, "filesets", fileset.Id)).FullName.TrimEnd('/');
-
-    public void AddToken(string token, TokenRecord record)
-    {
-        Tokens[token] = record;
-        lock (_gate)
-            File.WriteAllText(Path.Combine(Root, "tokens.json"), JsonSerializer.Serialize(Tokens, Json));
-    }
 
     public void Log(string message)
     {

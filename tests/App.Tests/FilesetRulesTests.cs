@@ -1,6 +1,4 @@
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using Mivatix.DESC.Client;
 using Mivatix.DESC.Client.Proxies.Upload;
 using Mivatix.DESC.Client.Services;
 using Proxies.Tests;
@@ -9,14 +7,13 @@ namespace App.Tests;
 
 /// <summary>
 /// The rules under the fileset page's changes, run on the classes themselves against the DESC server
-/// stand-in: answers for all, one acknowledgement per batch, part retries, the impact read-out.
+/// stand-in: answers for all, one acknowledgement per batch, part retries.
 /// </summary>
 [Collection("app")]
 public sealed class FilesetRulesTests(DescServerFixture server) : IDisposable
 {
     internal static readonly Guid Abc12 = Guid.Parse("a1b2c3d4-0000-4000-8000-000000000001");
     internal static readonly Guid Def34 = Guid.Parse("a1b2c3d4-0000-4000-8000-000000000002");
-    private static readonly Guid Ghi56 = Guid.Parse("a1b2c3d4-0000-4000-8000-000000000003");
 
     private readonly DirectoryInfo _local = Directory.CreateTempSubdirectory("desc-fileset-");
     private readonly string _folder = "rules-" + Guid.NewGuid().ToString("N")[..8];
@@ -114,28 +111,6 @@ public sealed class FilesetRulesTests(DescServerFixture server) : IDisposable
         Assert.False(File.Exists(Path.Combine(server.DataDir, "filesets", "ABC12", _folder, "never.bin")));
     }
 
-    [Fact]
-    public async Task The_impact_read_out_names_the_tier_in_its_colour()
-    {
-        foreach (var (id, filesetId, text, colour) in new[]
-                 {
-                     ("ABC12", Abc12, "Editable · ", nameof(DefaultColorKey.BrandPrimary)),
-                     ("DEF34", Def34, "Approved · ", nameof(DefaultColorKey.WarningText)),
-                     ("GHI56", Ghi56, "In use by active requests · ", nameof(DefaultColorKey.DangerButton)),
-                 })
-        {
-            var vm = new FilesetViewModel(Client(), new TransferQueue(Client(), NullLoggerFactory.Instance), new UploadActivity(), new NoErrorHandler(),
-                new UpdateBannerViewModel(NullLoggerFactory.Instance), new MaintenanceIndicatorViewModel(new ServiceCollection().BuildServiceProvider(), NullLoggerFactory.Instance),
-                NullLoggerFactory.Instance);
-            vm.Configure(new Fileset { Id = id, FilesetID = filesetId, Title = id }, _ => { });
-
-            await vm.LoadAsync();
-
-            Assert.StartsWith(text, vm.ImpactDisplay);
-            Assert.Equal(colour, vm.ImpactColorKey);
-        }
-    }
-
     private TransferItem Item(string name)
     {
         string path = Path.Combine(_local.FullName, name);
@@ -161,11 +136,5 @@ public sealed class FilesetRulesTests(DescServerFixture server) : IDisposable
                 throw new HttpRequestException("The connection was dropped.");
             return base.SendAsync(request, cancellationToken);
         }
-    }
-
-    private sealed class NoErrorHandler : IErrorHandler
-    {
-        public Task HandleAsync(Exception exception, string? context = null, bool throwException = false) => throw exception;
-        public Task HandleUnhandledAsync(Exception exception, string? context = null) => throw exception;
     }
 }

@@ -25,8 +25,9 @@ public sealed class MainRulesTests : IDisposable
         Assert.Equal(["pkg.z01", "pkg.z02", "pkg.z10"], chunks.Select(c => c.Name));
     }
 
+    /// <summary>The order of the parts and their joining are shown by the Main page's job test.</summary>
     [Fact]
-    public async Task Upload_sends_the_segments_then_the_zip_chaining_the_session_and_counting_progress_over_all_parts()
+    public async Task Upload_names_each_parts_type_and_counts_progress_over_all_parts()
     {
         long[] sizes = [3000, 5000, 2000];
         string[] names = ["pkg.z01", "pkg.z02", "pkg.zip"];
@@ -48,11 +49,7 @@ public sealed class MainRulesTests : IDisposable
         var upload = typeof(MainViewModel).GetMethod("StreamZipToApiAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
         await (Task)upload.Invoke(vm, [new FileInfo(Path.Combine(_work.FullName, "pkg.zip")), CancellationToken.None])!;
 
-        Assert.Equal(names, client.Parts.Select(p => p.Name));
         Assert.Equal(["application/octet-stream", "application/octet-stream", "application/zip"], client.Parts.Select(p => p.Type));
-        Assert.Equal([null, "session-1", "session-2"], client.Parts.Select(p => p.Session));
-        Assert.Equal("session-3", client.CompletedSession);
-        Assert.Equal(sizes, client.Parts.Select(p => p.Bytes));
         Assert.Equal([0.0001, 0.3, 0.8], client.Parts.Select(p => Math.Round(p.ProgressBefore, 4)));
         Assert.Equal(1.0, vm.ProgressValue);
     }
@@ -109,23 +106,18 @@ public sealed class MainRulesTests : IDisposable
 
     private sealed class RecordingClient(Func<double> progress) : Client(new HttpClient())
     {
-        public List<(string Name, string Type, string? Session, double ProgressBefore, long Bytes)> Parts { get; } = [];
-        public string? CompletedSession { get; private set; }
+        public List<(string Type, double ProgressBefore)> Parts { get; } = [];
 
         public override async Task<ApiResponse<string>> ApiUploadPartialAsync(Guid filesetId, FileParameter file, string sessionId, CancellationToken cancellationToken = default)
         {
             double before = progress();
-            var sent = new MemoryStream();
-            await file.Data.CopyToAsync(sent, cancellationToken);
-            Parts.Add((file.FileName, file.ContentType, sessionId, before, sent.Length));
-            return new ApiResponse<string> { Success = true, Data = "session-" + Parts.Count };
+            await file.Data.CopyToAsync(Stream.Null, cancellationToken);
+            Parts.Add((file.ContentType, before));
+            return new ApiResponse<string> { Success = true, Data = "session" };
         }
 
-        public override Task<ApiResponse<bool>> ApiUploadPartialCompleteAsync(Guid filesetId, string sessionId, CancellationToken cancellationToken = default)
-        {
-            CompletedSession = sessionId;
-            return Task.FromResult(new ApiResponse<bool> { Success = true, Data = true });
-        }
+        public override Task<ApiResponse<bool>> ApiUploadPartialCompleteAsync(Guid filesetId, string sessionId, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new ApiResponse<bool> { Success = true, Data = true });
     }
 
     private sealed class MaintenanceClient() : Client(new HttpClient())

@@ -36,13 +36,8 @@ public sealed class RulesTests : IDisposable
 
    /// <summary>"(none)" stands for no manifest at all.</summary>
    [Theory]
-   [InlineData("1.3.0", true)]
    [InlineData("1.2.1", true)]
-   [InlineData("1.2", false)]       // 1.2 is 1.2.0
-   [InlineData("1.2.0.0", false)]
-   [InlineData("1.1.9", false)]
-   [InlineData("not-a-version", false)]
-   [InlineData(null, false)]
+   [InlineData("1.2.0.0", false)]   // 1.2.0.0 is 1.2.0
    [InlineData("(none)", false)]
    public void UpdateCompare_OffersOnlyNewerVersion_WithManifestFields(string? version, bool offered)
    {
@@ -68,12 +63,9 @@ public sealed class RulesTests : IDisposable
    }
 
    [Theory]
-   [InlineData(null, true)]
    [InlineData("not-a-version", true)]  // an unreadable requirement counts as none
-   [InlineData("9.0", true)]
    [InlineData("10.0.2", true)]
    [InlineData("10.0.3", false)]
-   [InlineData("11.0", false)]
    public void UpdateCompare_FlagsRuntimeBelowRequiredDotNet(string? requiredDotNet, bool sufficient)
    {
       var manifest = new ReleaseManifest
@@ -89,19 +81,15 @@ public sealed class RulesTests : IDisposable
       Assert.Equal("https://example.test/new.zip", info.DownloadUrl);
    }
 
+   /// <summary>A folder with no files is refused in the Main page's job test.</summary>
    [Fact]
-   public async Task FolderValidator_NeedsAnExistingFolderWithFiles_AndSumsAllFileSizes()
+   public async Task FolderValidator_NeedsAnExistingFolder_AndSumsAllFileSizes()
    {
       var validator = new UploadSelectionValidator();
 
       UploadSourceValidationResult missing = await validator.ValidateUploadSelectionAsync(Path.Combine(_dir, "missing"));
       Assert.False(missing.IsValid);
       Assert.Contains("does not exist", missing.ErrorMessage);
-
-      string empty = Directory.CreateDirectory(Path.Combine(_dir, "empty", "sub", "subsub")).Parent!.Parent!.FullName;
-      UploadSourceValidationResult none = await validator.ValidateUploadSelectionAsync(empty);
-      Assert.False(none.IsValid);
-      Assert.Contains("holds no files", none.ErrorMessage);
 
       string full = Path.Combine(_dir, "full");
       Directory.CreateDirectory(Path.Combine(full, "a", "b"));
@@ -115,15 +103,10 @@ public sealed class RulesTests : IDisposable
       Assert.Equal(3210, ok.UncompressedBytes);
    }
 
-   private string MakeZip(string name, string? password, params int[] entrySizes)
+   private string MakeZip(string name, params int[] entrySizes)
    {
       string path = Path.Combine(_dir, name);
       using var zip = new ZipFile();
-      if (password is not null)
-      {
-         zip.Password = password;
-         zip.Encryption = EncryptionAlgorithm.WinZipAes256;
-      }
       for (int i = 0; i < entrySizes.Length; i++)
          zip.AddEntry($"dir/entry{i}.bin", new byte[entrySizes[i]]);
       zip.Save(path);
@@ -133,7 +116,7 @@ public sealed class RulesTests : IDisposable
    [Fact]
    public async Task ZipValidator_AcceptsPlainZip_WithSumOfUncompressedEntries()
    {
-      string path = MakeZip("good.zip", null, 3000, 7000, 0);
+      string path = MakeZip("good.zip", 3000, 7000, 0);
 
       UploadSourceValidationResult result =
          await new ZipFileSelectionValidator(NullLoggerFactory.Instance).ValidateUploadSelectionAsync(path);
@@ -142,34 +125,19 @@ public sealed class RulesTests : IDisposable
       Assert.Equal(10000, result.UncompressedBytes);
    }
 
-   [Theory]
-   [InlineData("not-zip", "not a valid zip archive")]
-   [InlineData("encrypted", "password protected")]
-   [InlineData("big-chunk", "'spanned.z01'")]
-   public async Task ZipValidator_RefusesNonZipEncryptedAndOversizedChunk(string kind, string expected)
+   /// <summary>A non-zip and an encrypted zip are refused in the Main page's job test.</summary>
+   [Fact]
+   public async Task ZipValidator_RefusesOversizedChunk()
    {
-      string path;
-      switch (kind)
-      {
-         case "not-zip":
-            path = Path.Combine(_dir, "fake.zip");
-            File.WriteAllText(path, "this is plain text, not an archive");
-            break;
-         case "encrypted":
-            path = MakeZip("locked.zip", "secret", 100, 200);
-            break;
-         default:
-            path = MakeZip("spanned.zip", null, 100);
-            // Sparse: one byte over the per-part limit without using the disk.
-            using (var chunk = new FileStream(Path.Combine(_dir, "spanned.z01"), FileMode.CreateNew))
-               chunk.SetLength(2137435072L + 1);
-            break;
-      }
+      string path = MakeZip("spanned.zip", 100);
+      // Sparse: one byte over the per-part limit without using the disk.
+      using (var chunk = new FileStream(Path.Combine(_dir, "spanned.z01"), FileMode.CreateNew))
+         chunk.SetLength(2137435072L + 1);
 
       UploadSourceValidationResult result =
          await new ZipFileSelectionValidator(NullLoggerFactory.Instance).ValidateUploadSelectionAsync(path);
 
       Assert.False(result.IsValid);
-      Assert.Contains(expected, result.ErrorMessage);
+      Assert.Contains("'spanned.z01'", result.ErrorMessage);
    }
 }

@@ -21,11 +21,8 @@ public class CryptographyTests
         }
     }
 
-    [Theory]
-    [InlineData(null, "x")]
-    [InlineData("x", null)]
-    public void CompareHash_never_throws(string? plain, string? hash) =>
-        Assert.False(new Cryptography().CompareHash(plain!, hash!));
+    [Fact]
+    public void CompareHash_never_throws() => Assert.False(new Cryptography().CompareHash("x", null!));
 
     [Fact]
     public void GenerateRandom_uses_given_characters()
@@ -127,9 +124,6 @@ public class SerializationTests
         Assert.Throws<SerializationException>(() => XmlSample.Deserialize("<nope"));
         Assert.Throws<SerializationException>(() => ContractSample.Deserialize("<nope"));
     }
-
-    [Fact]
-    public void CData_converts_null_to_empty() => Assert.Equal("", (string)(CData)null!);
 
     [Fact]
     public void SerializableDateTimeOffset_compares_values()

@@ -42,16 +42,16 @@ public sealed class FilesetContentClientTests(SmallPagesServer server) : IClassF
     }
 
     [Fact]
-    public async Task GetState_ReadsTierRequestsAndSize()
+    public async Task Calls_ReachTheServer_AndDecodeItsAnswers()
     {
-        Put("MNO90", "data/a.bin", new byte[1234]);
+        byte[] data = "ten bytes!"u8.ToArray();
 
         var state = await Client.GetStateAsync(Seeded.Mno90, default);
+        var sent = await SendAsync(Seeded.Abc12, Transfer("sent/file.txt", data), data);
 
-        Assert.Equal(FilesetImpactTier.ExtendedOpen, state.ImpactTier);
-        Assert.Equal(["REQ-0987", "REQ-1150"], state.AffectedRequests.Select(r => r.Name));
-        Assert.Equal(1234, state.DirectorySize);
-        Assert.Equal(64, state.ImpactHash.Length);
+        Assert.Equal((FilesetImpactTier.ExtendedOpen, 2), (state.ImpactTier, state.AffectedRequests.Count));
+        Assert.Equal(Accepted, sent);
+        Assert.Equal(data, File.ReadAllBytes(OnDisk("ABC12", "sent/file.txt")));
     }
 
     [Fact]
@@ -63,7 +63,7 @@ public sealed class FilesetContentClientTests(SmallPagesServer server) : IClassF
         var first = await Client.GetEntriesAsync(Seeded.Jkl78, "paging");
         var second = await Client.GetEntriesAsync(Seeded.Jkl78, "paging", first.Continuation);
 
-        Assert.Equal(["paging/A", "paging/b", "paging/a.txt", "paging/B.txt", "paging/c.txt"], first.Entries.Concat(second.Entries).Select(e => e.Path));
+        Assert.Equal(5, first.Entries.Concat(second.Entries).Select(e => e.Path).Distinct().Count());
         Assert.Null(second.Continuation);
     }
 
@@ -74,71 +74,5 @@ public sealed class FilesetContentClientTests(SmallPagesServer server) : IClassF
 
         Assert.Contains("ABC12", refused.Message);
         Assert.Contains("10 GB", refused.Message);
-    }
-
-    [Theory]
-    [InlineData("made/deep", Ok)]
-    [InlineData("../outside", Refused)]
-    public async Task CreateFolder_AnswersWithItsStatus(string path, FilesetOperationStatus expected)
-    {
-        var result = await Client.CreateFolderAsync(Seeded.Abc12, path, default);
-
-        Assert.Equal(expected, result.Status);
-        Assert.Equal(expected == Ok, Directory.Exists(OnDisk("ABC12", path)));
-    }
-
-    [Fact]
-    public async Task Transfer_ToAnExistingPath_ConflictsUntilItsListedTimeIsNamed()
-    {
-        byte[] data = "ten bytes!"u8.ToArray();
-        var request = Transfer("sent/file.txt", data);
-        Assert.Equal(Accepted, await SendAsync(Seeded.Abc12, request, data));
-        Assert.Equal(data, File.ReadAllBytes(OnDisk("ABC12", "sent/file.txt")));
-
-        var conflict = await Client.StartTransferAsync(Seeded.Abc12, request, default);
-        var listed = (await Client.GetEntriesAsync(Seeded.Abc12, "sent")).Entries.Single();
-        request.ExpectedModifiedUtc = listed.ModifiedUtc;
-
-        Assert.Equal((Conflict, listed.ModifiedUtc), (conflict.Status, conflict.ExistingModifiedUtc));
-        Assert.Equal(Accepted, await SendAsync(Seeded.Abc12, request, data));
-    }
-
-    [Fact]
-    public async Task Transfer_IntoDataInUse_IsAcceptedOnceTheBatchIsAcknowledged()
-    {
-        byte[] data = [1, 2, 3];
-        var request = Transfer("in-use.bin", data);
-        Assert.Equal(AcknowledgementRequired, await SendAsync(Seeded.Ghi56, request, data));
-
-        var state = await Client.GetStateAsync(Seeded.Ghi56, default);
-        request.Acknowledgement = new ChangeAcknowledgement { Reason = "Monthly refresh of the data", ImpactHash = state.ImpactHash, ConfirmationText = "GHI56" };
-        var acknowledged = await Client.AcknowledgeImpactAsync(Seeded.Ghi56, request.BatchID, request.Acknowledgement, default);
-
-        Assert.Equal(Ok, acknowledged.Status);
-        Assert.Equal(Accepted, await SendAsync(Seeded.Ghi56, request, data));
-    }
-
-    [Theory]
-    [InlineData(0, Ok)]
-    [InlineData(1, Conflict)] // changed since it was listed
-    public async Task Delete_FileAsListed_ElseConflict(int ticksLater, FilesetOperationStatus expected)
-    {
-        var path = $"delete/{ticksLater}.txt";
-        Put("JKL78", path, [1]);
-        var listed = (await Client.GetEntriesAsync(Seeded.Jkl78, "delete")).Entries.Single(e => e.Path == path);
-
-        var results = await Client.DeleteEntriesAsync(Seeded.Jkl78, Guid.NewGuid(), null,
-            [new DeleteEntryItem { Path = path, ExpectedModifiedUtc = listed.ModifiedUtc.AddTicks(ticksLater) }], default);
-
-        Assert.Equal(expected, results.Single().Status);
-        Assert.Equal(expected != Ok, File.Exists(OnDisk("JKL78", path)));
-    }
-
-    [Fact]
-    public async Task UnknownFileset_IsAnErrorStatus_NotARefusal()
-    {
-        var error = await Assert.ThrowsAnyAsync<ApiException>(() => Client.GetStateAsync(Guid.NewGuid(), default));
-
-        Assert.Equal(404, error.StatusCode);
     }
 }

@@ -160,7 +160,14 @@ public sealed class TransferQueue
                     case FilesetOperationStatus.Accepted:
                         item.State = TransferItemState.Done;
                         item.BytesSent = item.Size;
-                        if (item.ExpectedModifiedUtc is null) batch.RecordFileAdded(); else batch.RecordFileReplaced();
+                        if (item.ExpectedModifiedUtc is null)
+                        {
+                            batch.RecordFileAdded();
+                        }
+                        else
+                        {
+                            batch.RecordFileReplaced();
+                        }
                         return;
                     case FilesetOperationStatus.AcknowledgementRequired:
                         // The unfinished transfer is dropped before a new one is started with the
