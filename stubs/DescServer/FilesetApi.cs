@@ -83,17 +83,18 @@ public static class FilesetApi
         api.MapPost("/batches/{batchId:guid}/acknowledgement", (HttpContext c, Guid batchId, ChangeAcknowledgement acknowledgement) =>
         {
             var fileset = Fileset(c);
-            var state = State(fileset, Root(c));
             if (fileset.ImpactTier == FilesetImpactTier.Open)
                 return new AcknowledgementResult { Status = Ok };
-            if (!state.ImpactHash.Equals(acknowledgement.ImpactHash, StringComparison.OrdinalIgnoreCase))
-                return new AcknowledgementResult { Status = StaleState, CurrentState = state, Message = "What this change affects has changed since it was shown. Please read it again." };
+            // Only a stale acknowledgement needs the whole state, whose size walks the folder.
+            var hash = ImpactHash(fileset);
+            if (!hash.Equals(acknowledgement.ImpactHash, StringComparison.OrdinalIgnoreCase))
+                return new AcknowledgementResult { Status = StaleState, CurrentState = State(fileset, Root(c)), Message = "What this change affects has changed since it was shown. Please read it again." };
             if ((acknowledgement.Reason ?? "").Trim().Length < 10)
                 return new AcknowledgementResult { Status = Refused, Message = "Please give a reason of at least 10 characters." };
             if (fileset.ImpactTier == FilesetImpactTier.ActiveOpen
                 && !string.Equals((acknowledgement.ConfirmationText ?? "").Trim(), fileset.Id, StringComparison.OrdinalIgnoreCase))
                 return new AcknowledgementResult { Status = Refused, Message = $"Type {fileset.Id} to confirm." };
-            acknowledged[batchId] = state.ImpactHash;
+            acknowledged[batchId] = hash;
             store.Log($"Batch {batchId} on {fileset.Id} acknowledged: {acknowledgement.Reason!.Trim()}");
             return new AcknowledgementResult { Status = Ok };
         });
