@@ -26,7 +26,7 @@ namespace Mivatix
         /// These jQuery and PHP strings follow their own libraries' syntax and are not .NET format
         /// strings.
         /// </summary>
-        public const String ISO8601DateFormatjQuery = "yy-m-dd";
+        public const String ISO8601DateFormatjQuery = "yy-mm-dd";
         public const String ISO8601DateFormatPHP = "Y-m-d";
         public const String ISO8601DateTimeFormatPHP = "Y-m-d g:i A";
         public const String ISO8601DateTimeOffsetFormatPHP = "Y-m-d g:i A O";
@@ -66,9 +66,9 @@ namespace Mivatix
 
         static DateTimeFormatHelper()
         {
-            // Taken from SqlDateTime, which covers the datetime range, with the time part dropped:
-            // 1753-01-01 and 9999-12-31.
-            SQLServerDateMinimum = SqlDateTime.MinValue.Value.Date;
+            // The date type starts at 0001-01-01. The maximum is taken from SqlDateTime with the
+            // time part dropped: 9999-12-31.
+            SQLServerDateMinimum = DateTime.Parse(SQLServerDateMinimumValue, CultureInfo.InvariantCulture);
             SQLServerDateMaximum = SqlDateTime.MaxValue.Value.Date;
             // Invariant culture keeps parsing the same on every machine. With no offset in the
             // string, Kind is Unspecified.
@@ -83,9 +83,10 @@ namespace Mivatix
             SQLServerDateTime2Minimum = DateTime.Parse(SQLServerDateTime2MinimumValue, CultureInfo.InvariantCulture);
             SQLServerDateTime2Maximum = DateTime.Parse(SQLServerDateTime2MaximumValue, CultureInfo.InvariantCulture);
             // With no offset in the string, DateTimeOffset.Parse uses the local time zone's
-            // offset, so this value depends on the machine.
+            // offset, so the maximum depends on the machine. The minimum is read as UTC, since a
+            // local offset east of UTC would put it before year 1.
             SQLServerDateTimeOffsetMinimum =
-                DateTimeOffset.Parse(SQLServerDateTimeOffsetMinimumValue, CultureInfo.InvariantCulture);
+                DateTimeOffset.Parse(SQLServerDateTimeOffsetMinimumValue, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
             SQLServerDateTimeOffsetMaximum =
                 DateTimeOffset.Parse(SQLServerDateTimeOffsetMaximumValue, CultureInfo.InvariantCulture);
         }

@@ -70,8 +70,8 @@ namespace Mivatix
             var num = 0;
 
             // Breaks value into bit positions. For example, 5 gives {0, 2}, and the loop stops
-            // once the power reaches or passes value. A value of 0 gives no positions and is
-            // always contained.
+            // once the power reaches or passes value, or after bit 62, the highest positive one.
+            // A value of 0 gives no positions and is always contained.
             do
             {
                 item = (Int64)Math.Pow(2, num);
@@ -82,7 +82,7 @@ namespace Mivatix
                 }
 
                 num++;
-            } while (item < value);
+            } while (num < 63 && item < value);
 
             return ContainsAll(values);
         }

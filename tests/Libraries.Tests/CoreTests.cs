@@ -1,7 +1,9 @@
 using System.Net.Mail;
+using System.Runtime.Loader;
 using System.Text;
 using Microsoft.CSharp.RuntimeBinder;
 using Mivatix;
+using Mivatix.Exporting.Calendar;
 
 namespace Libraries.Tests;
 
@@ -22,6 +24,9 @@ public class IntegizerTests
     [InlineData(0, true)]
     [InlineData(15, false)]
     public void Contains_checks_every_bit(long value, bool expected) => Assert.Equal(expected, Set.Contains(value));
+
+    [Fact]
+    public void Contains_stops_at_bit_62() => Assert.True(new Integizer(Enumerable.Range(0, 63)).Contains(long.MaxValue));
 }
 
 public class GlobalsTests
@@ -204,4 +209,42 @@ public class UtilityTests
         Assert.Equal("2024-01-02T03:04:05", DateTimeFormatHelper.ConvertToXmlFormat(new DateTime(2024, 1, 2, 3, 4, 5)));
         Assert.Equal("2024-01-02 03:04 PM +02:00", DateTimeFormatHelper.ConvertToXmlFormat(new DateTimeOffset(2024, 1, 2, 15, 4, 5, TimeSpan.FromHours(2))));
     }
+}
+
+[CollectionDefinition("LocalTimeZone", DisableParallelization = true)]
+public class LocalTimeZoneCollection { }
+
+[Collection("LocalTimeZone")]
+public class LocalTimeZoneTests
+{
+    // Runs the action with the process time zone east of UTC, then restores it.
+    static void InTokyo(Action action)
+    {
+        var old = Environment.GetEnvironmentVariable("TZ");
+        try
+        {
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            action();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", old);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    // A fresh load context runs the static constructor again, here east of UTC.
+    [Fact]
+    public void DateTimeFormatHelper_initializes_east_of_utc() => InTokyo(() =>
+    {
+        var type = new AssemblyLoadContext("tz", true).LoadFromAssemblyPath(typeof(DateTimeFormatHelper).Assembly.Location).GetType(typeof(DateTimeFormatHelper).FullName!)!;
+        var minimum = (DateTimeOffset)type.GetField(nameof(DateTimeFormatHelper.SQLServerDateTimeOffsetMinimum))!.GetValue(null)!;
+        Assert.Equal(DateTime.MinValue, minimum.UtcDateTime);
+    });
+
+    [Fact]
+    public void All_day_event_keeps_its_local_date_and_lasts_one_day() => InTokyo(() =>
+        Assert.Contains("DTSTART;VALUE=DATE:20240506\r\nDTEND;VALUE=DATE:20240507\r\n",
+            new CalendarEvent("u", new DateTime(2024, 5, 6), null, "s", "o", "l", "d").ToString()));
 }

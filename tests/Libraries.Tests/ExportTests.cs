@@ -46,7 +46,7 @@ public class CalendarExportTests
     }
 
     [Theory]
-    [InlineData(0, 0, 0, 0, "P")]
+    [InlineData(0, 0, 0, 0, "PT0S")]
     [InlineData(7, 0, 0, 0, "P7D")]
     [InlineData(14, 0, 0, 0, "P2W")]
     [InlineData(1, 2, 3, 4, "P1DT2H3M4S")]
@@ -67,6 +67,17 @@ public class CalendarExportTests
         Assert.Contains("DTSTART;VALUE=DATE:20240506\r\n", text);
         Assert.Contains("PRIORITY:9", text);
         Assert.DoesNotContain("URL:", text);
+    }
+
+    [Fact]
+    public void Event_text_values_are_escaped()
+    {
+        var ev = new CalendarEvent("u", DateTime.UtcNow, null, "s", "o", "l", "line1\nline2;a,b");
+        ev.Alarms.Add(new CalendarAlarm(TimeSpan.Zero) { Description = "x\ny" });
+        var text = ev.ToString();
+        Assert.Contains("DESCRIPTION:line1\\nline2\\;a\\,b\r\n", text);
+        Assert.Contains("DESCRIPTION:x\\ny\r\n", text);
+        Assert.DoesNotContain(text.Split('\n'), l => l.StartsWith("line2") || l.StartsWith("y"));
     }
 }
 
@@ -106,6 +117,17 @@ public class DataExportTests
         Assert.Equal(new[] { 0, 1, 2 }, progress);
         Assert.Contains("Exported 2 records", done!.Message);
         Assert.False(done.Timer.IsRunning);
+    }
+
+    [Fact]
+    public void Delimited_export_quotes_values_holding_the_delimiter()
+    {
+        using var dir = new TempDir();
+        var table = new DataTable("T");
+        table.Columns.Add("A");
+        table.Columns.Add("B");
+        table.Rows.Add("a|b", "c");
+        Assert.Equal("\"a|b\"|c", File.ReadAllLines(new DelimitedTextFileExport(dir.Path).Export(table).FullName)[1]);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Runtime.Serialization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using Mivatix.Security;
 using Mivatix.Serialization;
@@ -19,6 +21,18 @@ public class CryptographyTests
             Assert.True(crypto.CompareHash("secret" + i, hash), "round trip " + i);
             Assert.False(crypto.CompareHash("other" + i, hash));
         }
+    }
+
+    [Fact]
+    public void Hash_is_salted_and_legacy_hashes_still_compare()
+    {
+        using var crypto = new Cryptography();
+        var (a, b) = (crypto.CreateHash("secret"), crypto.CreateHash("secret"));
+        Assert.NotEqual(a, b);
+        Assert.True(crypto.CompareHash("secret", a) && crypto.CompareHash("secret", b));
+        var legacy = Encoding.Unicode.GetString(SHA512.HashData(Encoding.Unicode.GetBytes("secret")));
+        Assert.True(crypto.CompareHash("secret", legacy));
+        Assert.False(crypto.CompareHash("other", legacy));
     }
 
     [Fact]

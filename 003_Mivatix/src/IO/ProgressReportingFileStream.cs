@@ -312,13 +312,13 @@ public sealed class ProgressReportingFileStream : FileStream
 	private void EnsureTimerStarted()
 	{
 		// This is a fast path outside the lock and is rechecked inside it, so two first reads
-		// racing create only one timer. The _disposed check stops a timer from being created after
-		// Dispose.
-		if (_timer != null || _disposed) return;
+		// racing create only one timer. The _disposed and _timerStopped checks stop a timer from
+		// being created after Dispose or after completion.
+		if (_timer != null || _disposed || _timerStopped) return;
 
 		lock (_timerLock)
 		{
-			if (_timer != null || _disposed) return;
+			if (_timer != null || _disposed || _timerStopped) return;
 			// The first tick comes after one second and then every second, which is what the
 			// per-second KiB figures and the bucket count assume.
 			_timer = new Timer(OnTimerTick, null, 1000, 1000);

@@ -11,6 +11,9 @@ namespace Mivatix.Security;
 public sealed class Cryptography : IDisposable
 {
     private static readonly Lazy<Cryptography> _Instance = new(() => new Cryptography());
+    // Salted hashes: prefix, then Base64 of a 16-byte salt followed by a 64-byte PBKDF2-SHA512 hash
+    private const string Pbkdf2Prefix = "PBKDF2$";
+    private const int SaltSize = 16, Pbkdf2HashSize = 64, Pbkdf2Iterations = 210000;
 
     // Fields
     private readonly Encoding _Encoding;
@@ -77,17 +80,23 @@ public sealed class Cryptography : IDisposable
     }
 
     /// <summary>
-    /// Hashes the containing the provided plain text
+    /// Creates a salted PBKDF2 hash of the provided plain text
     /// </summary>
     /// <param name="plainText">Plain text</param>
     /// <returns></returns>
     public string CreateHash(string plainText)
     {
-        // Hash it
-        var hashBytes = Hash(plainText);
+        if (string.IsNullOrWhiteSpace(plainText))
+        {
+            throw new ArgumentNullException(nameof(plainText));
+        }
 
-        // Convert it to a string
-        return _Encoding.GetString(hashBytes);
+        // Hash it with a new random salt
+        var salt = RandomNumberGenerator.GetBytes(SaltSize);
+        var hashBytes = Rfc2898DeriveBytes.Pbkdf2(_Encoding.GetBytes(plainText), salt, Pbkdf2Iterations, HashAlgorithmName.SHA512, Pbkdf2HashSize);
+
+        // Convert it to a string that carries the salt
+        return Pbkdf2Prefix + Convert.ToBase64String(salt.Concat(hashBytes).ToArray());
     }
 
     /// <summary>
@@ -101,8 +110,16 @@ public sealed class Cryptography : IDisposable
     {
         try
         {
-            // Hash the plain text
-            var hashBytes = _Encoding.GetBytes(CreateHash(plainText));
+            if (hashedText.StartsWith(Pbkdf2Prefix, StringComparison.Ordinal))
+            {
+                // Recompute with the stored salt
+                var stored = Convert.FromBase64String(hashedText.Substring(Pbkdf2Prefix.Length));
+                var computed = Rfc2898DeriveBytes.Pbkdf2(_Encoding.GetBytes(plainText), stored.Take(SaltSize).ToArray(), Pbkdf2Iterations, HashAlgorithmName.SHA512, Pbkdf2HashSize);
+                return CryptographicOperations.FixedTimeEquals(computed, stored.Skip(SaltSize).ToArray());
+            }
+
+            // Legacy unsalted hash: hash the plain text as the old CreateHash did
+            var hashBytes = _Encoding.GetBytes(_Encoding.GetString(Hash(plainText)));
             var hashedTextBytes = _Encoding.GetBytes(hashedText);
 
             // Compare the hashes in time independent of where they differ

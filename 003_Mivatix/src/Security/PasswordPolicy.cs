@@ -125,7 +125,7 @@ public sealed class PasswordPolicy
         {
             var builder = new StringBuilder();
 
-            builder.Append("^.*");
+            builder.Append("^");
 
             if (this.NonRepeatingCharacters)
             {
@@ -154,7 +154,7 @@ public sealed class PasswordPolicy
 
             if (Minimum.SymbolCharacters > 0)
             {
-                builder.AppendFormat("(?=(.*[^a-z,A-Z,0-9]){{{0},}})", Minimum.SymbolCharacters);
+                builder.AppendFormat("(?=(.*[^a-zA-Z0-9]){{{0},}})", Minimum.SymbolCharacters);
             }
 
             builder.Append(".*$");
@@ -173,6 +173,7 @@ public sealed class PasswordPolicy
             var builder = new StringBuilder();
 
             builder.AppendLine("The password must contain");
+            var header = builder.Length;
             if (Minimum.Length > 0)
             {
                 builder.AppendFormat(" at least {0} characters", Minimum.Length);
@@ -180,7 +181,7 @@ public sealed class PasswordPolicy
 
             if (Minimum.LowercaseCharacters > 0)
             {
-                if (builder.Length > 0)
+                if (builder.Length > header)
                 {
                     builder.Append(" and");
                     builder.AppendLine();
@@ -191,7 +192,7 @@ public sealed class PasswordPolicy
 
             if (Minimum.UppercaseCharacters > 0)
             {
-                if (builder.Length > 0)
+                if (builder.Length > header)
                 {
                     builder.Append(" and");
                     builder.AppendLine();
@@ -202,7 +203,7 @@ public sealed class PasswordPolicy
 
             if (Minimum.NumericCharacters > 0)
             {
-                if (builder.Length > 0)
+                if (builder.Length > header)
                 {
                     builder.Append(" and");
                     builder.AppendLine();
@@ -213,7 +214,7 @@ public sealed class PasswordPolicy
 
             if (Minimum.SymbolCharacters > 0)
             {
-                if (builder.Length > 0)
+                if (builder.Length > header)
                 {
                     builder.Append(" and");
                     builder.AppendLine();
@@ -225,7 +226,7 @@ public sealed class PasswordPolicy
 
             if (NonRepeatingCharacters)
             {
-                if (builder.Length > 0)
+                if (builder.Length > header)
                 {
                     builder.Append(" and");
                 }
@@ -252,7 +253,7 @@ public sealed class PasswordPolicy
             public const string LowercasePattern = @"(?=(.*[a-z]){{{0},}})";
             public const string UppercasePattern = @"(?=(.*[A-Z]){{{0},}})";
             public const string NumericPattern = @"(?=(.*[0-9]){{{0},}})";
-            public const string SymbolPattern = @"(?=(.*[^a-z,A-Z,0-9]){{{0},}})";
+            public const string SymbolPattern = @"(?=(.*[^a-zA-Z0-9]){{{0},}})";
 
             #region "Properties"
 
@@ -304,7 +305,7 @@ public sealed class PasswordPolicy
 
             public string ToPatternString()
             {
-                var template = "(?=^.{{{0},}}$)(?=(.*[a-z]){{{1},}})(?=(.*[A-Z]){{{2},}})(?=(.*[0-9]){{{3},}})(?=(.*[^a-z,A-Z,0-9]){{{4},}})";
+                var template = "(?=^.{{{0},}}$)(?=(.*[a-z]){{{1},}})(?=(.*[A-Z]){{{2},}})(?=(.*[0-9]){{{3},}})(?=(.*[^a-zA-Z0-9]){{{4},}})";
 
                 return string.Format(template, Length, LowercaseCharacters, UppercaseCharacters, NumericCharacters, SymbolCharacters);
             }

@@ -94,20 +94,21 @@ public sealed class CalendarAlarm
         else {
             if (_Trigger.Days != 0) content.Append(Math.Abs(_Trigger.Days) + "D");
             // Example: minus 90 minutes writes "-PT1H30M". Milliseconds are dropped, and a zero
-            // trigger writes only "P".
+            // trigger writes "PT0S".
             if (_Trigger.Hours != 0 || _Trigger.Minutes != 0 || _Trigger.Seconds != 0) {
                 content.Append("T");
                 if (_Trigger.Hours != 0) content.Append(Math.Abs(_Trigger.Hours) + "H");
                 if (_Trigger.Minutes != 0) content.Append(Math.Abs(_Trigger.Minutes) + "M");
                 if (_Trigger.Seconds != 0) content.Append(Math.Abs(_Trigger.Seconds) + "S");
             }
+            else if (_Trigger.Days == 0) content.Append("T0S");
         }
 
         content.AppendLine();
         // Writes the enum name: AUDIO, DISPLAY or EMAIL.
         content.AppendFormat("ACTION:{0}\r\n", _Action.ToString().ToUpperInvariant());
         // Description defaults to "Reminder" unless set.
-        content.AppendFormat("DESCRIPTION:{0}\r\n", _Description);
+        content.AppendFormat("DESCRIPTION:{0}\r\n", CalendarEvent.EscapeText(_Description));
         content.Append("END:VALARM");
 
         return content.ToString();

@@ -94,14 +94,14 @@ public sealed class CalendarEvent
         content.AppendFormat("ORGANIZER:{0}\r\n", _Organizer);
         // The language tag is the current thread culture name in lower case, so the output depends
         // on the thread that calls ToString.
-        content.AppendFormat("SUMMARY;LANGUAGE={0}:{1}\r\n", Thread.CurrentThread.CurrentCulture.Name.ToLower(), _Summary);
-        content.AppendFormat("DESCRIPTION:{0}\r\n", _Description);
-        content.AppendFormat("LOCATION:{0}\r\n", _Location);
+        content.AppendFormat("SUMMARY;LANGUAGE={0}:{1}\r\n", Thread.CurrentThread.CurrentCulture.Name.ToLower(), EscapeText(_Summary));
+        content.AppendFormat("DESCRIPTION:{0}\r\n", EscapeText(_Description));
+        content.AppendFormat("LOCATION:{0}\r\n", EscapeText(_Location));
         // Writes the numeric enum value: 1, 5 or 9.
         content.AppendFormat("PRIORITY:{0}\r\n", (int)_Priority);
         content.AppendLine("SEQUENCE:0");
         // With an end, both times are written as UTC date-times. Without one, the event is written
-        // with date-only values.
+        // with date-only values: the start date as given, and the next day as the (exclusive) end.
         if (_DTEnd != null)
         {
             // ToUniversalTime treats an Unspecified DateTime as local time.
@@ -111,8 +111,8 @@ public sealed class CalendarEvent
         else
         {
             // We will assume that the day with not end time whould be all day
-            content.AppendFormat("DTSTART;VALUE=DATE:{0}\r\n", _DTStart.ToUniversalTime().ToString(DATE_TIME_FORMAT_ALL_DAY));
-            content.AppendFormat("DTEND;VALUE=DATE:{0}\r\n", _DTStart.ToUniversalTime().ToString(DATE_TIME_FORMAT_ALL_DAY));
+            content.AppendFormat("DTSTART;VALUE=DATE:{0}\r\n", _DTStart.ToString(DATE_TIME_FORMAT_ALL_DAY));
+            content.AppendFormat("DTEND;VALUE=DATE:{0}\r\n", _DTStart.AddDays(1).ToString(DATE_TIME_FORMAT_ALL_DAY));
         }
         // DTSTAMP and CREATED read the clock on each ToString call, so two calls can differ.
         content.AppendFormat("DTSTAMP:{0}\r\n", DateTime.Now.ToUniversalTime().ToString(DATE_TIME_FORMAT));
@@ -129,5 +129,13 @@ public sealed class CalendarEvent
 
         // Return
         return content.ToString();
+    }
+
+    /// <summary>
+    /// Escapes a TEXT value (RFC 5545 3.3.11): backslash, semicolon, comma and line breaks.
+    /// </summary>
+    internal static string EscapeText(string value)
+    {
+        return value?.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").ReplaceLineEndings("\\n");
     }
 }

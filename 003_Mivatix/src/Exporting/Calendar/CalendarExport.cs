@@ -60,10 +60,10 @@ public sealed class CalendarExport : ExportBase
         // End iCal
         content.AppendLine("END:VCALENDAR");
 
-        // Return
+        // Return, with every line ending in CRLF as iCalendar requires
         timer.Stop();
         OnComplete(new ProcessCompleteEventArgs(timer, string.Format("Export Completed in {0}.", timer.Elapsed)));
-        return content.ToString();
+        return content.ToString().ReplaceLineEndings("\r\n");
     }
 
     /// <summary>

@@ -108,7 +108,12 @@ public sealed class DelimitedTextFileExport : FileExport
 
                     // Dates were already turned into ISO 8601 text: offsets keep milliseconds and
                     // the zone, plain DateTime values carry neither. The qualifier wraps each
-                    // value on both sides.
+                    // value on both sides, and qualifiers inside a value are doubled. With no
+                    // qualifier set, a value holding the delimiter or a quote is wrapped in quotes.
+                    String qualifier = String.IsNullOrEmpty(Options.DataQualifier) ? "\"" : Options.DataQualifier;
+                    Boolean wrap = String.IsNullOrEmpty(Options.DataQualifier) && (element.Contains(Options.Delimiter) || element.Contains(qualifier));
+                    element = element.Replace(qualifier, qualifier + qualifier);
+                    if (wrap) { element = qualifier + element + qualifier; }
                     file.Write(String.Format(CultureInfo.InvariantCulture, "{0}{1}{0}", Options.DataQualifier, element));
                 }
                 file.WriteLine();
