@@ -138,8 +138,8 @@ public static class ExtensionMethods
 
 	/// <summary>
 	/// DisableRetry is checked first, so it wins even over transient failures. An
-	/// HttpRequestException is always retried. Any other exception is not, since Result is then
-	/// null and matches no status.
+	/// HttpRequestException or an attempt's timeout is always retried. Any other exception is not,
+	/// since Result is then null and matches no status.
 	/// </summary>
 	private static ValueTask<bool> ShouldRetryAsync(RetryPredicateArguments<HttpResponseMessage> args)
 	{
@@ -149,7 +149,7 @@ public static class ExtensionMethods
 			return new ValueTask<bool>(false);
 		}
 
-		if (args.Outcome.Exception is HttpRequestException)
+		if (args.Outcome.Exception is HttpRequestException or TimeoutRejectedException)
 		{
 			return new ValueTask<bool>(true);
 		}
@@ -184,7 +184,8 @@ public static class ExtensionMethods
 			configure.Retry.ShouldHandle = new PredicateBuilder<HttpResponseMessage>()
 				.HandleResult(static response => response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests or HttpStatusCode.BadGateway or HttpStatusCode.ServiceUnavailable or HttpStatusCode.GatewayTimeout)
 				.Handle<HttpRequestException>()
-				.Handle<TimeoutException>();
+				.Handle<TimeoutException>()
+				.Handle<TimeoutRejectedException>();
 			configure.AttemptTimeout.Timeout = timeout;
 			// The library default total stays unless it is not above the new attempt timeout. A 20
 			// s attempt then gives 60 s.

@@ -144,9 +144,9 @@ public class ResilienceTests
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task Interactive_takes_timeouts_from_the_request(bool attemptKey)
+    [InlineData(true, 3)]
+    [InlineData(false, 1)]
+    public async Task Interactive_takes_timeouts_from_the_request(bool attemptKey, int attempts)
     {
         var (client, handler, _) = Client(false, (_, t) => Slow(t));
         var request = new HttpRequestMessage(HttpMethod.Get, "a");
@@ -154,7 +154,7 @@ public class ResilienceTests
         var started = DateTime.UtcNow;
         await Assert.ThrowsAsync<TimeoutRejectedException>(() => client.SendAsync(request));
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
-        Assert.Equal(1, handler.Attempts);
+        Assert.Equal(attempts, handler.Attempts);
     }
 
     [Fact]
