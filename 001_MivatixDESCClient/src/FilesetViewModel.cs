@@ -533,7 +533,16 @@ public partial class FilesetViewModel : ObservableObject
         List<TransferItem> items = [];
         // The lists are filled only inside this task and are read only after the await, so they
         // are never touched from two threads at once.
-        await Task.Run(() => CollectFolder(new DirectoryInfo(root), remoteRoot, folders, items));
+        try
+        {
+            await Task.Run(() => CollectFolder(new DirectoryInfo(root), remoteRoot, folders, items));
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
+        {
+            // A subfolder that cannot be read stops the walk before anything is sent.
+            await ReportAsync(ex, "Could not read that folder.");
+            return;
+        }
 
         // A folder whose tree holds only subfolders also counts as having no files here, so
         // nothing is created for it.
@@ -1040,51 +1049,60 @@ public partial class FilesetViewModel : ObservableObject
             WarningConfirmationText = string.Empty;
             WarningError = null;
 
-            // Looping rather than recursing: a long session accumulates frames otherwise.
-            while (true)
+            try
             {
-                // The header's copy of the state follows whichever state the banner is currently
-                // showing.
-                _state = state;
-                ShowWarning(state);
-                bool confirmed = await WaitForWarningAsync();
-                if (!confirmed)
+                // Looping rather than recursing: a long session accumulates frames otherwise.
+                while (true)
                 {
-                    IsWarningVisible = false;
-                    return null;
-                }
+                    // The header's copy of the state follows whichever state the banner is currently
+                    // showing.
+                    _state = state;
+                    ShowWarning(state);
+                    bool confirmed = await WaitForWarningAsync();
+                    if (!confirmed)
+                    {
+                        IsWarningVisible = false;
+                        return null;
+                    }
 
-                // The acknowledgement names the state it answers, so an answer about an
-                // older state is refused as stale.
-                ChangeAcknowledgement acknowledgement = new()
-                {
-                    Reason = WarningReason,
-                    ImpactHash = state.ImpactHash,
-                    ConfirmationText = WarningConfirmationText,
-                };
-                AcknowledgementResult result = await _client.AcknowledgeImpactAsync(
-                    _fileset.FilesetID, batchId, acknowledgement, CancellationToken.None);
-                switch (result.Status)
-                {
-                case FilesetOperationStatus.Ok:
-                    IsWarningVisible = false;
-                    return acknowledgement;
-                // A stale answer comes back with the state the server now holds. The warning is
-                // shown again for that state, keeping the reason but clearing the typed
-                // confirmation, because the tier and the affected requests may differ.
-                case FilesetOperationStatus.StaleState when result.CurrentState is not null:
-                    state = result.CurrentState;
-                    WarningConfirmationText = string.Empty;
-                    WarningError = result.Message;
-                    continue;
-                // Any other refusal keeps the banner up with the server's message and re-reads the
-                // state before asking again. The loop ends only on Ok or when the person cancels.
-                default:
-                    WarningError = result.Message ?? "The server did not accept this.";
-                    state = await _client.GetStateAsync(
-                        _fileset.FilesetID, CancellationToken.None);
-                    break;
+                    // The acknowledgement names the state it answers, so an answer about an
+                    // older state is refused as stale.
+                    ChangeAcknowledgement acknowledgement = new()
+                    {
+                        Reason = WarningReason,
+                        ImpactHash = state.ImpactHash,
+                        ConfirmationText = WarningConfirmationText,
+                    };
+                    AcknowledgementResult result = await _client.AcknowledgeImpactAsync(
+                        _fileset.FilesetID, batchId, acknowledgement, CancellationToken.None);
+                    switch (result.Status)
+                    {
+                    case FilesetOperationStatus.Ok:
+                        IsWarningVisible = false;
+                        return acknowledgement;
+                    // A stale answer comes back with the state the server now holds. The warning is
+                    // shown again for that state, keeping the reason but clearing the typed
+                    // confirmation, because the tier and the affected requests may differ.
+                    case FilesetOperationStatus.StaleState when result.CurrentState is not null:
+                        state = result.CurrentState;
+                        WarningConfirmationText = string.Empty;
+                        WarningError = result.Message;
+                        continue;
+                    // Any other refusal keeps the banner up with the server's message and re-reads the
+                    // state before asking again. The loop ends only on Ok or when the person cancels.
+                    default:
+                        WarningError = result.Message ?? "The server did not accept this.";
+                        state = await _client.GetStateAsync(
+                            _fileset.FilesetID, CancellationToken.None);
+                        break;
+                    }
                 }
+            }
+            catch
+            {
+                // A request that fails ends the acknowledgement, so the banner goes with it.
+                IsWarningVisible = false;
+                throw;
             }
         });
     }

@@ -639,7 +639,12 @@ public partial class MainViewModel : ObservableObject
                 }
                 catch (Exception dirEx)
                 {
+                    // Without room for the package the folder cannot be uploaded, so it is not
+                    // accepted.
                     _logger.LogError(dirEx, "Error resolving temp directory.");
+                    HasUploadSourceError = true;
+                    State = UploadState.Initial;
+                    return;
                 }
             }
 
@@ -815,6 +820,7 @@ public partial class MainViewModel : ObservableObject
         string md5sum = string.Empty;
 
         FileInfo zipFile;
+        Task packaging = Task.CompletedTask;
         // A directory is packaged into a temporary zip. Any other path is uploaded directly as an
         // existing zip file.
         if (Directory.Exists(UploadSourcePath))
@@ -838,7 +844,10 @@ public partial class MainViewModel : ObservableObject
             var token = await _auth.GetAccessTokenAsync(ct);
 
             _logger.LogInformation("Packaging '{ZipFileName}'.", zipFile.FullName);
-            await Task.Run(() =>
+            // Awaited in the try below, whose finally removes what a failed or cancelled packaging
+            // leaves behind.
+            tempCreated = true;
+            packaging = Task.Run(() =>
             {
                 using ZipFile zip = new ZipFile();
                 {
@@ -873,12 +882,6 @@ public partial class MainViewModel : ObservableObject
                     zip.Save(zipFile.FullName);
                 }
             }, ct);
-
-            // The token given to Task.Run only stops the work from starting. zip.Save does not
-            // observe it, so a cancel requested during packaging is seen in the try below, whose
-            // finally removes the package.
-            zipFile.Refresh();
-            tempCreated = true;
         }
         else
         {
@@ -887,6 +890,10 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
+            await packaging;
+            zipFile.Refresh();
+            // The token given to Task.Run only stops the work from starting. zip.Save does not
+            // observe it, so a cancel requested during packaging is seen here.
             ct.ThrowIfCancellationRequested();
             State = UploadState.Uploading;
             await StreamZipToApiAsync(zipFile, ct);

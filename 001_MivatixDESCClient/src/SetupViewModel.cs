@@ -93,6 +93,12 @@ public partial class SetupViewModel : ObservableObject
 
             var probe = await TestConnectivityAsync(normalized);
 
+            // The result is shown either way, in the danger colour when the server was not reached.
+            ConnectivityStatus = probe.Message;
+            ConnectivityStatusColor = probe.IsSuccess
+                ? (Color)Application.Current!.Resources["BrandPrimary"]
+                : (Color)Application.Current!.Resources["DangerText"];
+
             // On failure, the settings are not saved and there is no navigation. The probe has
             // already reported its own error, and this reports it again with the user message.
             if (!probe.IsSuccess)
@@ -102,12 +108,6 @@ public partial class SetupViewModel : ObservableObject
                     "Connectivity test failed", throwException: false);
                 return;
             }
-
-            // Server is reachable — show result and continue.
-            ConnectivityStatus = probe.Message;
-            ConnectivityStatusColor = probe.IsSuccess
-                ? (Color)Application.Current!.Resources["BrandPrimary"]
-                : (Color)Application.Current!.Resources["DangerText"];
 
             // Settings are persisted only after a successful probe.
             _settings.Save(ClientId!.Trim(), normalized);

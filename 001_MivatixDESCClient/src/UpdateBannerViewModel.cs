@@ -64,7 +64,7 @@ public partial class UpdateBannerViewModel : ObservableObject
     public void Show(UpdateInfo info)
     {
         ArgumentNullException.ThrowIfNull(info);
-        _downloadUrl = info.DownloadUrl;
+        _downloadUrl = info.DownloadUrl ?? _downloadUrl;
 
         // Mandatory releases get wording that demands the update. Optional releases only announce
         // it.

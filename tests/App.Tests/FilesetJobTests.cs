@@ -122,6 +122,16 @@ public sealed class FilesetJobTests(DescServerFixture server) : IDisposable
             await app.SendAndWaitAsync("press Cancel", Settled("Nothing was deleted"));
             Assert.True(File.Exists(Remote("DEF34", victim)));
 
+            // The acknowledgement fails on its way: the failure is shown and the banner is gone.
+            proxy.Before = request => request.Url!.AbsolutePath.EndsWith("/acknowledgement") ? throw new IOException() : Task.CompletedTask;
+            await app.SendAndWaitAsync("press " + MenuOf(app, victim), @"\[action sheet\]");
+            await app.SendAndWaitAsync("Delete", @"This data has been approved");
+            app.Send("type Reason = clearing out an old extract");
+            await app.SendAndWaitAsync("press Confirm", Settled("Could not delete this"));
+            Assert.DoesNotContain("(Confirm)", Page(app));
+            proxy.Before = null;
+            Assert.True(File.Exists(Remote("DEF34", victim)));
+
             await app.SendAndWaitAsync("press " + MenuOf(app, victim), @"\[action sheet\]");
             await app.SendAndWaitAsync("Delete", @"This data has been approved");
             app.Send("type Reason = too short");

@@ -104,10 +104,12 @@ public sealed class FilesetRulesTests(DescServerFixture server) : IDisposable
         Assert.Equal(content, File.ReadAllBytes(Path.Combine(server.DataDir, "filesets", "ABC12", _folder, "once.bin")));
 
         var never = new FailingParts(int.MaxValue);
+        TransferItem failed = Item("never.bin");
         await Assert.ThrowsAsync<HttpRequestException>(() => new TransferQueue(Client(never), NullLoggerFactory.Instance)
-            .RunAsync(Abc12, [Item("never.bin")], Batch(), _ => Task.FromResult(ConflictDecision.Skip), () => { }, CancellationToken.None));
+            .RunAsync(Abc12, [failed], Batch(), _ => Task.FromResult(ConflictDecision.Skip), () => { }, CancellationToken.None));
 
-        Assert.Equal(3, never.Attempts);
+        // The failed file says why, and its transfer is aborted at the server.
+        Assert.Equal((3, TransferItemState.Failed, "The connection was dropped.", true), (never.Attempts, failed.State, failed.Message, never.Aborted));
         Assert.False(File.Exists(Path.Combine(server.DataDir, "filesets", "ABC12", _folder, "never.bin")));
     }
 
@@ -128,9 +130,11 @@ public sealed class FilesetRulesTests(DescServerFixture server) : IDisposable
     private sealed class FailingParts(int failures) : DelegatingHandler(new HttpClientHandler())
     {
         public int Attempts;
+        public bool Aborted;
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
+            Aborted |= request.Method == HttpMethod.Delete;
             if (request.Method == HttpMethod.Put && request.RequestUri!.AbsolutePath.Contains("/chunks/")
                 && Interlocked.Increment(ref Attempts) <= failures)
                 throw new HttpRequestException("The connection was dropped.");

@@ -26,8 +26,9 @@ public sealed class StartTests(DescServerFixture server) : IDisposable
             app.Send("type Endpoint address = http://exa mple");
             await app.SendAndWaitAsync("press Save", "Endpoint address must be a valid host name");
 
+            // The status under the fields shows the failure, not the check in progress.
             app.Send("type Endpoint address = http://127.0.0.1:1");
-            await app.SendAndWaitAsync("press Save", "Connectivity test failed.*Cannot reach the server");
+            await app.SendAndWaitAsync("press Save", @"\n\s+Cannot reach the server[^\n]*\n\s+\[\d+\] \(Save\)\n\s+Connectivity test failed");
 
             // A page in HTML at the API's address is a proxy or firewall, not DESC.
             using var html = new HttpListener();

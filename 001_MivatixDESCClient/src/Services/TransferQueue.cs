@@ -10,7 +10,7 @@ namespace Mivatix.DESC.Client.Services;
 /// chooses.
 /// </summary>
 /// <remarks>
-/// A transfer that is interrupted by cancellation is aborted at the web application.
+/// A transfer that is interrupted by cancellation or a failure is aborted at the web application.
 /// </remarks>
 public sealed class TransferQueue
 {
@@ -188,6 +188,16 @@ public sealed class TransferQueue
             {
                 // Cancellation aborts the transfer at the web application before it is passed on.
                 await AbortQuietlyAsync(filesetId, transferId);
+                throw;
+            }
+            catch (Exception ex)
+            {
+                // So does a part that failed every attempt, or a local file that could not be
+                // read; the file is marked failed first.
+                await AbortQuietlyAsync(filesetId, transferId);
+                item.State = TransferItemState.Failed;
+                item.Message = ex.Message;
+                batch.RecordFailure();
                 throw;
             }
         }
