@@ -80,20 +80,31 @@ public sealed class Cryptography : IDisposable
     }
 
     /// <summary>
+    /// Creates a PBKDF2 hash of the provided <paramref name="value"/> with the <paramref name="salt"/>
+    /// </summary>
+    /// <param name="value">Value to hash</param>
+    /// <param name="salt">Salt the hash is made with</param>
+    /// <returns></returns>
+    private byte[] Hash(string value, byte[] salt)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            throw new ArgumentNullException(nameof(value));
+        }
+
+        return Rfc2898DeriveBytes.Pbkdf2(_Encoding.GetBytes(value), salt, Pbkdf2Iterations, HashAlgorithmName.SHA512, Pbkdf2HashSize);
+    }
+
+    /// <summary>
     /// Creates a salted PBKDF2 hash of the provided plain text
     /// </summary>
     /// <param name="plainText">Plain text</param>
     /// <returns></returns>
     public string CreateHash(string plainText)
     {
-        if (string.IsNullOrWhiteSpace(plainText))
-        {
-            throw new ArgumentNullException(nameof(plainText));
-        }
-
         // Hash it with a new random salt
         var salt = RandomNumberGenerator.GetBytes(SaltSize);
-        var hashBytes = Rfc2898DeriveBytes.Pbkdf2(_Encoding.GetBytes(plainText), salt, Pbkdf2Iterations, HashAlgorithmName.SHA512, Pbkdf2HashSize);
+        var hashBytes = Hash(plainText, salt);
 
         // Convert it to a string that carries the salt
         return Pbkdf2Prefix + Convert.ToBase64String(salt.Concat(hashBytes).ToArray());
@@ -114,7 +125,7 @@ public sealed class Cryptography : IDisposable
             {
                 // Recompute with the stored salt
                 var stored = Convert.FromBase64String(hashedText.Substring(Pbkdf2Prefix.Length));
-                var computed = Rfc2898DeriveBytes.Pbkdf2(_Encoding.GetBytes(plainText), stored.Take(SaltSize).ToArray(), Pbkdf2Iterations, HashAlgorithmName.SHA512, Pbkdf2HashSize);
+                var computed = Hash(plainText, stored.Take(SaltSize).ToArray());
                 return CryptographicOperations.FixedTimeEquals(computed, stored.Skip(SaltSize).ToArray());
             }
 
