@@ -31,13 +31,13 @@ namespace Mivatix
             // Argument types come from runtime types, so a null argument throws here. If no
             // constructor fits, null is returned.
             var argTypes = args.Select(a => a.GetType());
-            var constructors = wrappedType.GetConstructor(_Flags, null,
+            var constructor = wrappedType.GetConstructor(_Flags, null,
                 argTypes.ToArray(), null
             );
 
-            if (constructors != null)
+            if (constructor != null)
             {
-                return new PrivateMemberAccessProxy(constructors.Invoke(args));
+                return new PrivateMemberAccessProxy(constructor.Invoke(args));
             }
 
             return null;

@@ -16,8 +16,7 @@ public sealed class EventPublisher : IEventPublisher
     {
         // Because of the null-conditional call, a null factory, or one that returns null, throws
         // ArgumentNullException for loggerFactory.
-        ILogger loggerTemp = loggerFactory?.CreateLogger(GetType());
-        _logger = loggerTemp ?? throw new ArgumentNullException(nameof(loggerFactory));
+        _logger = loggerFactory?.CreateLogger(GetType()) ?? throw new ArgumentNullException(nameof(loggerFactory));
         _subscriptionService = subscriptionService ?? throw new ArgumentNullException(nameof(subscriptionService));
     }
 
@@ -41,13 +40,13 @@ public sealed class EventPublisher : IEventPublisher
     #endregion
 
     #region Private Helpers
-    private async Task PublishToConsumer<T>(IConsumer<T> x, T eventMessage)
+    private async Task PublishToConsumer<T>(IConsumer<T> consumer, T eventMessage)
     {
         // Every exception, cancellation included, is logged and swallowed. One failing handler
         // never stops the rest, and Publish does not rethrow it.
         try
         {
-            await x.HandleEvent(eventMessage).ConfigureAwait(false);
+            await consumer.HandleEvent(eventMessage).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

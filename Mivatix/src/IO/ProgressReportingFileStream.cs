@@ -401,16 +401,16 @@ public sealed class ProgressReportingFileStream : FileStream
 
 			// Current = total bytes across all buckets / total elapsed across all buckets
 			long bucketTotal;
-			int  bucketMax;
+			int  bucketCount;
 			lock (_windowBuckets)
 			{
 				bucketTotal = 0;
 				foreach (long b in _windowBuckets) bucketTotal += b;
-				bucketMax = _windowBuckets.Count;
+				bucketCount = _windowBuckets.Count;
 			}
 			// This divides by the number of buckets held, not by the full window. For example,
 			// buckets of 1, 2 and 3 MiB give 6,144 KiB / 3 = 2,048 KiB/s.
-			float currentKbs = bucketMax > 0 ? bucketTotal / 1024f / bucketMax : cumulativeKbs;
+			float currentKbs = bucketCount > 0 ? bucketTotal / 1024f / bucketCount : cumulativeKbs;
 
 			// Estimate remaining time from remaining bytes / current rate
 			var remaining = TimeSpan.Zero;
@@ -421,9 +421,9 @@ public sealed class ProgressReportingFileStream : FileStream
 				long remainingBytes = totalBytes - totalRead;
 				// For example, 20 MiB left at 2,048 KiB/s gives 20,480 / 2,048 = 10 seconds. A
 				// zero rate yields 0, which the event reports as unknown.
-				float secsPerBytes  = currentKbs > 0 ? remainingBytes / 1024f / currentKbs : 0;
-				if (!float.IsNaN(secsPerBytes) && !float.IsInfinity(secsPerBytes))
-					remaining = TimeSpan.FromSeconds(secsPerBytes);
+				float remainingSeconds = currentKbs > 0 ? remainingBytes / 1024f / currentKbs : 0;
+				if (!float.IsNaN(remainingSeconds) && !float.IsInfinity(remainingSeconds))
+					remaining = TimeSpan.FromSeconds(remainingSeconds);
 			}
 			catch { }
 

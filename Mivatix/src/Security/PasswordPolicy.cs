@@ -134,27 +134,27 @@ public sealed class PasswordPolicy
 
             if (Minimum.Length > 0)
             {
-                builder.AppendFormat("(?=^.{{{0},}}$)", Minimum.Length);
+                builder.AppendFormat(MinimumElement.LengthPattern, Minimum.Length);
             }
 
             if (Minimum.LowercaseCharacters > 0)
             {
-                builder.AppendFormat("(?=(.*[a-z]){{{0},}})", Minimum.LowercaseCharacters);
+                builder.AppendFormat(MinimumElement.LowercasePattern, Minimum.LowercaseCharacters);
             }
 
             if (Minimum.UppercaseCharacters > 0)
             {
-                builder.AppendFormat("(?=(.*[A-Z]){{{0},}})", Minimum.UppercaseCharacters);
+                builder.AppendFormat(MinimumElement.UppercasePattern, Minimum.UppercaseCharacters);
             }
 
             if (Minimum.NumericCharacters > 0)
             {
-                builder.AppendFormat("(?=(.*[0-9]){{{0},}})", Minimum.NumericCharacters);
+                builder.AppendFormat(MinimumElement.NumericPattern, Minimum.NumericCharacters);
             }
 
             if (Minimum.SymbolCharacters > 0)
             {
-                builder.AppendFormat("(?=(.*[^a-zA-Z0-9]){{{0},}})", Minimum.SymbolCharacters);
+                builder.AppendFormat(MinimumElement.SymbolPattern, Minimum.SymbolCharacters);
             }
 
             builder.Append(".*$");

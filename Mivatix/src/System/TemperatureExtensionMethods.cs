@@ -65,8 +65,7 @@ namespace System
             // the log term is 0, so 20 °C gives g = 20 / 257.3 ≈ 0.0777 and a dew point of 20 °C.
             // At 0 % the log is negative infinity and the result is not a finite number.
             double g = (Math.Log(humidity / 100) + (b * celsius / (c + celsius))) / b;
-            double temp = c * g / (1 - g);
-            return temp;
+            return c * g / (1 - g);
         }
 
         /// <summary>
