@@ -568,7 +568,7 @@ public partial class MainViewModel : ObservableObject
                 "Selecting a folder is the standard method of packaging files for upload.\n\n" +
                 "If you have already prepared a compressed file, it must have been created with the 'Deflate' algorithm, " +
                 "cannot be encrypted or password protected, " +
-                $"and if it is greater than {2137435072.Bytes().Humanize()}, " +
+                $"and if it is greater than {Constants.MaxUploadSize.Bytes().Humanize()}, " +
                 "it must be split into a spanned archive.",
                 "OK");
 
@@ -733,19 +733,19 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var uploadId = await DoUploadAsync(token);
+            var checksum = await DoUploadAsync(token);
 
             State = UploadState.UploadComplete;
 
             // The checksum is copied before the dialog, so it is already on the clipboard while
             // the user reads it.
-            await Clipboard.Default.SetTextAsync(uploadId);
+            await Clipboard.Default.SetTextAsync(checksum);
 
             await page.DisplayAlertAsync(
                 $"Upload Complete",
                 $"The selected file(s) for “{SelectedItem?.Title}“ was uploaded successfully." +
                 $"\n\nThe integrity checksum for your upload is:" +
-                $"\n\n{uploadId}" +
+                $"\n\n{checksum}" +
                 $"\n\nYou can compare this with the value in the upload confirmation email to ensure " +
                 $"the data you uploaded was not tampered with and matches exactly what was on your computer. " +
                 $"This value has also been copied to your computer's clipboard " +
@@ -851,7 +851,7 @@ public partial class MainViewModel : ObservableObject
             {
                 using ZipFile zip = new ZipFile();
                 {
-                    zip.MaxOutputSegmentSize = Math.Max(2137435072, 65536);
+                    zip.MaxOutputSegmentSize = Math.Max(Constants.MaxUploadSize, 65536);
                     // Zip64 extensions are written only when entry count or sizes require them.
                     zip.UseZip64WhenSaving = Zip64Option.AsNecessary;
                     zip.CompressionLevel = CompressionLevel.Level8;
@@ -1025,7 +1025,7 @@ public partial class MainViewModel : ObservableObject
 
         ChunkDisplay = totalParts > 1 ? $"Part 1 of {totalParts}" : string.Empty;
 
-        string? serverFilesetID = null;
+        string? sessionId = null;
 
         // Extend the HTTP timeout for the entire upload; large packages take far longer
         // than the default client timeout.
@@ -1109,13 +1109,13 @@ public partial class MainViewModel : ObservableObject
             var partResult = await _api.ApiUploadPartialAsync(
                 SelectedItem!.FilesetID!,
                 new FileParameter(fs, file.Name, $"application/{mimeSubtype}"),
-                serverFilesetID!,
+                sessionId!,
                 ct);
 
             // A rejected part throws, which ends the loop; no completion call is made.
             if (partResult.Success)
             {
-                serverFilesetID = partResult.Data;
+                sessionId = partResult.Data;
                 _logger.LogInformation("The server accepted '{FileName}' ({Size}).", file.Name, file.Length.Bytes().Humanize());
             }
             else
@@ -1133,7 +1133,7 @@ public partial class MainViewModel : ObservableObject
         _logger.LogInformation("Finalizing the upload.");
         var result = await _api.ApiUploadPartialCompleteAsync(
             SelectedItem!.FilesetID!,
-            serverFilesetID!,
+            sessionId!,
             ct);
 
         if (result.Success)

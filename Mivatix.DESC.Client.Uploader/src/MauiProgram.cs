@@ -20,7 +20,7 @@ public static class MauiProgram {
    /// built; the Windows start passes none.</param>
    public static MauiApp CreateMauiApp(Action<MauiAppBuilder>? configurePlatform = null)
    {
-      XamlConfig  config = new(Path.Combine(FileSystem.AppDataDirectory, "Logs"), "DESC.Uploader", new ColoredConsoleTarget(LogTargetName));
+      NLogConfig  config = new(Path.Combine(FileSystem.AppDataDirectory, "Logs"), "DESC.Uploader", new ColoredConsoleTarget(LogTargetName));
 
       MauiAppBuilder builder =
          MauiApp.CreateBuilder()

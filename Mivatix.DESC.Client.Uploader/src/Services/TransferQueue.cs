@@ -221,7 +221,7 @@ public sealed class TransferQueue
         // The buffer is the smaller of the part size and the file size, at least one byte. A 5 MiB
         // part size and a 1,200-byte file give 1,200 bytes; an empty file gives one byte. The
         // result fits an int because it never exceeds chunkSize.
-        byte[] buffer = new byte[Math.Min((long)chunkSize, Math.Max(item.Size, 1))];
+        byte[] buffer = new byte[Math.Min(chunkSize, Math.Max(item.Size, 1))];
 
         await using var source = new FileStream(item.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 

@@ -14,7 +14,7 @@ internal sealed class ZipFileSelectionValidator : IUploadSelectionValidator
     /// <summary>
     /// The per-part limit, applied both to the base file and to every spanned segment.
     /// </summary>
-    private const int MaxChunkBytes = 2137435072;
+    private const int MaxChunkBytes = Constants.MaxUploadSize;
 
     private readonly ILogger _logger;
 

@@ -8,9 +8,9 @@ namespace Mivatix.DESC.Client.Framework.Logging;
 /// The app's NLog configuration: a log file named after the app in the given folder, and the given
 /// target beside it.
 /// </summary>
-public sealed class XamlConfig : LoggingConfiguration
+public sealed class NLogConfig : LoggingConfiguration
 {
-   public XamlConfig(string logDirectory, string fileName, Target target)
+   public NLogConfig(string logDirectory, string fileName, Target target)
    {
       ArgumentException.ThrowIfNullOrWhiteSpace(logDirectory);
       ArgumentException.ThrowIfNullOrWhiteSpace(fileName);
@@ -34,6 +34,6 @@ public sealed class XamlConfig : LoggingConfiguration
 /// <summary>Where the app's log is written.</summary>
 public static class LogServiceHelper
 {
-   /// <summary>The log file of the configuration in use; set when <see cref="XamlConfig"/> is made.</summary>
+   /// <summary>The log file of the configuration in use; set when <see cref="NLogConfig"/> is made.</summary>
    public static string LogFilePath { get; internal set; } = string.Empty;
 }

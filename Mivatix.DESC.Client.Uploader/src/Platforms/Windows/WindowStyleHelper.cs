@@ -283,10 +283,10 @@ internal static class WindowStyleHelper
       }
       else
       {
-         _pillText.Text       = "";
+         _pillText.Text       = Constants.TitleBarPill;
          _pillText.Foreground = new SolidColorBrush(Resource("BrandDeep"));
          _pillBorder.Background = new SolidColorBrush(Resource("BrandPale"));
-         _pillBorder.Visibility = string.IsNullOrEmpty("") ? WUX.Visibility.Collapsed : WUX.Visibility.Visible;
+         _pillBorder.Visibility = string.IsNullOrEmpty(Constants.TitleBarPill) ? WUX.Visibility.Collapsed : WUX.Visibility.Visible;
       }
    }
 
