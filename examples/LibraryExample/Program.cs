@@ -7,7 +7,7 @@ using Mivatix.Net;
 using Mivatix.Security;
 using Mivatix.Serialization.Xml;
 
-// 003 Mivatix: hashing, password rules, IP filter, XML round trip, e-mail parsing, iCalendar.
+// Mivatix: hashing, password rules, IP filter, XML round trip, e-mail parsing, iCalendar.
 using (var crypto = new Cryptography())
 {
     var hash = crypto.CreateHash("s3cret");
@@ -38,7 +38,7 @@ var ics = Path.Combine(Path.GetTempPath(), "upload.ics");
 File.WriteAllText(ics, calendar.Export(CalendarExport.CalendarMethod.PUBLISH));
 Console.WriteLine($"Calendar written to {ics} ({new FileInfo(ics).Length} bytes)");
 
-// 002 Client common: ApiResult, TimeZoneLabel, RequestTimeoutScope.
+// Mivatix.DESC.Client.Common: ApiResult, TimeZoneLabel, RequestTimeoutScope.
 var ok = await ApiResult.InvokeAsync<int, Problem>(_ => Task.FromResult(42), NullLogger.Instance, default);
 Console.WriteLine(ok.TryOk(out var value) ? $"Ok: {value}" : "not ok");
 var failed = await ApiResult.InvokeAsync<int, Problem>(_ => throw new HttpRequestException("server down"), NullLogger.Instance, default);

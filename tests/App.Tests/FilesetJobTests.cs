@@ -6,7 +6,7 @@ using Proxies.Tests;
 
 namespace App.Tests;
 
-/// <summary>Jobs 10 and 11: browsing a fileset and changing it under its impact warnings, from the console as a user would.</summary>
+/// <summary>Browsing a fileset and changing it under its impact warnings, from the console as a user would.</summary>
 [Collection("app")]
 public sealed class FilesetJobTests(DescServerFixture server) : IDisposable
 {

@@ -4,7 +4,7 @@ using Proxies.Tests;
 
 namespace App.Tests;
 
-/// <summary>Jobs 5 to 9 and 13: the Main page, run from the console as a user would.</summary>
+/// <summary>The Main page: start, search, upload sources, upload, maintenance and sign-out, run from the console as a user would.</summary>
 [Collection("app")]
 public sealed class MainPageTests(DescServerFixture server) : IDisposable
 {

@@ -3,7 +3,7 @@ using Proxies.Tests;
 
 namespace App.Tests;
 
-/// <summary>Jobs 1 to 4, 12 and 14: start, setup, sign-in, update banner, diagnostics and log, run from the console as a user would.</summary>
+/// <summary>Start, setup, sign-in, update banner, diagnostics and log, run from the console as a user would.</summary>
 [Collection("app")]
 public sealed class StartTests(DescServerFixture server) : IDisposable
 {
